@@ -782,7 +782,7 @@ public class EntityBehaviorLHWeaponFx : EntityBehavior
                 {
                     foreach (DamageOverTimeEffect active in bhp.ActiveDoTEffects)
                     {
-                        if (active.EffectType == (int)EnumDamageOverTimeEffectType.Bleeding && active.TicksLeft > 0)
+                        if (active.EffectType == EnumDamageOverTimeEffectType.Bleeding && active.TicksLeft > 0)
                         {
                             alreadyBleeding = true;
                         }

@@ -314,7 +314,7 @@ namespace LHArmory
         public override WorldInteraction[] GetHeldInteractionHelp(ItemSlot inSlot)
         {
             List<WorldInteraction> li = new List<WorldInteraction>();
-            li.Add(new WorldInteraction { ActionLangCode = "lharmory:heldhelp-cleave-" + cp.Style, MouseButton = EnumMouseButton.Right });
+            li.Add(new WorldInteraction { ActionLangCode = "lhinsignia:heldhelp-cleave-" + cp.Style, MouseButton = EnumMouseButton.Right });
             // The right-click entry comes first; a null base list is treated as empty.
             li.AddRange(base.GetHeldInteractionHelp(inSlot) ?? Array.Empty<WorldInteraction>());
             return li.ToArray();

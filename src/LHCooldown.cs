@@ -27,7 +27,7 @@ namespace LHArmory
             return readyAt - slack > now && readyAt - now < plausibleMs;
         }
 
-        public static bool Blocked(ICoreAPI api, CollectibleObject item, long readyAt, long now, long plausibleMs)
+        public static bool Blocked(ICoreAPI api, CollectibleObject item, long readyAt, long now, long plausibleMs = 10000)
         {
             if (!Waiting(api, readyAt, now, plausibleMs)) return false;
             (api as ICoreClientAPI)?.TriggerIngameError(item, "lhcooldown", Lang.Get("lhinsignia:weapon-cooldown-error", Math.Ceiling((readyAt - now) / 100.0) / 10.0));
