@@ -1,0 +1,57 @@
+/*
+ * Jobs 1 and 2: the mod starts on both sides, its classes resolve from the assets, and the
+ * bridge links it to the core module and the knockout provider.
+ */
+using System.Linq;
+using LHArmory;
+using LHCore;
+using Vintagestory.API.Common;
+using Vintagestory.StandIn;
+using Xunit;
+
+namespace LHInsignia.Tests
+{
+    public class StartTests : Play
+    {
+        [Fact]
+        public void ModStartsOnBothSidesAndAssetsResolveToItsClasses()
+        {
+            var g = Start();
+            Assert.Contains(g.Server.Systems, s => s is LHWeaponStatsSystem);
+            Assert.DoesNotContain(g.Client.Systems, s => s is LHWeaponStatsSystem);
+            Assert.Contains(g.Client.Systems, s => s is FlailChainSystem);
+            Assert.DoesNotContain(g.Server.Systems, s => s is FlailChainSystem);
+            foreach (var side in new GameSide[] { g.Server, g.Client })
+            {
+                Assert.IsType<ItemLHHalberd>(side.GetItem(new AssetLocation("lhinsignia:halberd")));
+                Assert.IsType<ItemLHBoarSpear>(side.GetItem(new AssetLocation("lhinsignia:boarspear")));
+                Assert.IsType<BlockPavise>(side.GetBlock(new AssetLocation("lhinsignia:pavise-north")));
+                Assert.Equal(typeof(EntityLHArrow), side.EntityClasses[side.EntityTypes[new AssetLocation("lhinsignia:arrow")].Class]);
+            }
+            var p = g.Join("ann");
+            Assert.NotNull(p.Server.Entity.GetBehavior<EntityBehaviorLHWeaponFx>());
+            Assert.DoesNotContain(g.Warnings, w => w.Contains("not registered"));
+        }
+
+        [Fact]
+        public void BridgeRegistersFamiliesArmorCheckAndScreenEffect()
+        {
+            var g = Start();
+            Assert.Contains("lhhalberd", LHOwnAnimSyncSystem.Families);
+            Assert.False(LHWeaponKnockout.ClientHasProvider);
+            var arrow = (EntityLHArrow)g.Server.CreateEntity(g.Server.EntityTypes[new AssetLocation("lhinsignia:arrow")]);
+            arrow.ArmorStopped = true;
+            Assert.True(LHBridge.ArmorStopped(arrow));
+            var p = g.Join("ann");
+            g.Tick(100);
+            Assert.Equal(0, ScreenFx.Target[13]);
+            p.Server.Entity.WatchedAttributes.SetFloat("lhfatigue", 3);
+            g.Tick(100);
+            Assert.Equal(1, ScreenFx.Target[13]);
+            g.Dispose();
+            Assert.Null(LHBridge.ArmorStopped);
+            Start(justice: true);
+            Assert.True(LHWeaponKnockout.ClientHasProvider);
+        }
+    }
+}
