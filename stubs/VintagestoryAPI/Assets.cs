@@ -55,7 +55,8 @@ namespace Vintagestory.API.Config
         public static string GetL(string langCode, string key, params object[] args)
         {
             string text;
-            lock (entries) if (!entries.TryGetValue(Full(key), out text)) return key;
+            // a game key may itself hold a colon ("Durability: {0} / {1}")
+            lock (entries) if (!entries.TryGetValue(Full(key), out text) && !entries.TryGetValue("game:" + key, out text)) return key;
             return args == null || args.Length == 0 ? text : string.Format(System.Globalization.CultureInfo.InvariantCulture, text, args);
         }
 

@@ -98,13 +98,19 @@ namespace Vintagestory.GameContent
         public EnumHabitat Environment = EnumHabitat.Land;
     }
 
-    /// <summary>A mount's gaits and the one it moves at.</summary>
+    /// <summary>A mount's gaits (its type's "gaits" list) and the one it moves at, "idle" at first.</summary>
     public class EntityBehaviorGait : EntityBehavior
     {
         public Dictionary<string, GaitMeta> Gaits = new();
         public GaitMeta CurrentGait;
         public EntityBehaviorGait(Entity entity) : base(entity) { }
         public override string PropertyName() => "gait";
+
+        public override void Initialize(EntityProperties properties, JsonObject attributes)
+        {
+            foreach (var g in attributes?["gaits"].AsArray<GaitMeta>() ?? Array.Empty<GaitMeta>()) Gaits[g.Code] = g;
+            CurrentGait = Gaits.GetValueOrDefault("idle");
+        }
     }
 
     public class EntityBehaviorAttachable : EntityBehavior
@@ -198,12 +204,13 @@ namespace Vintagestory.GameContent
     {
         protected Entity entity;
         public Matrixf ItemModelMat = new Matrixf();
-        public float[] pMatrixHandFov = Matrixf.Identity();
+        /// <summary>The projection for held items: a narrower field of view than the scene's.</summary>
+        public float[] pMatrixHandFov = { 1.3f, 0, 0, 0, 0, 1.3f, 0, 0, 0, 0, -1, -1, 0, 0, -0.2f, 0 };
         protected ICoreClientAPI capi;
 
         public EntityShapeRenderer(Entity entity, ICoreClientAPI api) { this.entity = entity; capi = api; }
 
-        /// <summary>Places the item at the entity's right hand: 0.4 to the side, 1.2 up, facing the entity's yaw.</summary>
+        /// <summary>Places the item at the entity's right hand (0.4 to the side, 1.2 up, facing the entity's yaw) and draws its model there.</summary>
         public virtual void RenderItem(float dt, bool isShadowPass, ItemStack stack, AttachmentPointAndPose apap, ItemRenderInfo renderInfo)
         {
             var cam = (capi.World.Player?.Entity as EntityPlayer)?.CameraPos ?? new Vec3d();
@@ -212,6 +219,11 @@ namespace Vintagestory.GameContent
             m[0] = (float)c; m[2] = (float)-s; m[8] = (float)s; m[10] = (float)c;
             m[12] = (float)(entity.Pos.X - 0.4 * c - cam.X); m[13] = (float)(entity.Pos.Y + 1.2 - cam.Y); m[14] = (float)(entity.Pos.Z + 0.4 * s - cam.Z);
             ItemModelMat.Values = m;
+            if (isShadowPass) return;
+            var sh = capi.Render.PreparedStandardShader((int)entity.Pos.X, (int)entity.Pos.Y, (int)entity.Pos.Z);
+            sh.ModelMatrix = m;
+            capi.Render.RenderMultiTextureMesh(renderInfo.ModelRef, "tex");
+            sh.Stop();
         }
     }
 
@@ -241,15 +253,18 @@ namespace Vintagestory.GameContent
     }
 
     /// <summary>
-    /// A flying projectile: it falls under gravity, hits the first entity it touches (not its
-    /// shooter) or the first solid block, and may drop back as its stack.
+    /// A flying projectile: it falls under gravity and hits the first entity it touches (not its
+    /// shooter, nor one it already hit), after which it stops and drops, or the first solid block,
+    /// where it lands and may drop back as its stack.
     /// </summary>
     public class EntityProjectile : EntityProjectileBase
     {
         public bool Stuck;
+        /// <summary>The ignore list: entities this projectile already hit.</summary>
+        protected readonly HashSet<long> entitiesHit = new();
         public override bool IsInteractable => false;
 
-        protected virtual bool CanHitTarget(Entity target) => target != FiredBy && target.Alive && target.IsInteractable && target is not EntityProjectileBase;
+        protected virtual bool CanHitTarget(Entity target) => target != FiredBy && target.Alive && target.IsInteractable && target is not EntityProjectileBase && !entitiesHit.Contains(target.EntityId);
 
         protected virtual void ApplyModifiers(ref float damage, Entity target) { }
 
@@ -268,9 +283,9 @@ namespace Vintagestory.GameContent
         protected virtual void ImpactOnEntity(Entity target)
         {
             if (!Alive || !CanHitTarget(target)) return;
+            entitiesHit.Add(target.EntityId);
             DealDamage(target);
             Pos.Motion.Set(0, 0, 0);
-            Impact();
         }
 
         protected virtual void Impact()

@@ -91,12 +91,17 @@ namespace Vintagestory.StandIn
             return side == Server ? !own : own;
         }
 
-        /// <summary>The held item's animations, asked each step and played: idle for the right hand, use while the right button is in use.</summary>
+        /// <summary>
+        /// The held item's animations, asked each step and played: idle for the right hand, use while
+        /// the right button is in use, and while the left button is held the hit again whenever the
+        /// last one has run out (the game keeps swinging).
+        /// </summary>
         void HeldAnimations(EntityPlayer e, PlayerInventories inv)
         {
             var slot = inv.ActiveHotbarSlot;
             var item = slot?.Itemstack?.Collectible;
             var pam = e.TpAnimManager;
+            if (item != null && e.Controls.LeftMouseDown && !pam.IsHeldHitActive(1f)) pam.StartHeldHitAnim(item.GetHeldTpHitAnimation(slot, e));
             pam.StartHeldIdleAnim(item?.GetHeldTpIdleAnimation(slot, e, EnumHand.Right));
             string use = item?.GetHeldTpUseAnimation(slot, e);
             if (use != null || pam.lastRunningHeldUseAnimation != null) pam.StartHeldUseAnim(use);

@@ -146,12 +146,15 @@ namespace Vintagestory.StandIn
             side.RegisterBlockClass("Block", typeof(Block));
         }
 
-        /// <summary>The game's own content that the jobs meet: air, rock, the player, a wild animal, a horse, an armour stand, item entities and armour.</summary>
+        /// <summary>The horse's gaits: speeds in blocks per 1/60 s.</summary>
+        const string HorseGaits = "gaits:[{code:'idle',moveSpeed:0,hasForwardMotion:false},{code:'walk',moveSpeed:0.02},{code:'trot',moveSpeed:0.05},{code:'canter',moveSpeed:0.08},{code:'gallop',moveSpeed:0.12},{code:'jump',moveSpeed:0.13},{code:'swim',moveSpeed:0.2,environment:'Underwater'}]";
+
+        /// <summary>The game's own content that the jobs meet: air, rock, tall grass, the player, a wild animal, a horse, an armour stand, item entities and armour.</summary>
         static readonly string[] GameEntities =
         {
             "{code:'player',class:'EntityPlayer',eyeHeight:1.7,hitbox:{x:0.6,y:1.85},server:{behaviors:[{code:'health',maxhealth:20}]},client:{behaviors:[]}}",
             "{code:'wolf',class:'EntityAgent',eyeHeight:0.8,hitbox:{x:0.8,y:1.0},server:{behaviors:[{code:'health',maxhealth:20}]},client:{behaviors:[]}}",
-            "{code:'horse',class:'EntityAgent',eyeHeight:1.6,hitbox:{x:1.2,y:1.6},server:{behaviors:[{code:'health',maxhealth:30},{code:'gait'}]},client:{behaviors:[{code:'gait'}]}}",
+            "{code:'horse',class:'EntityAgent',eyeHeight:1.6,hitbox:{x:1.2,y:1.6},server:{behaviors:[{code:'health',maxhealth:30},{code:'gait'," + HorseGaits + "}]},client:{behaviors:[{code:'gait'," + HorseGaits + "}]}}",
             "{code:'armorstand',class:'EntityArmorStand',hitbox:{x:0.6,y:1.8},server:{behaviors:[]},client:{behaviors:[]}}",
             "{code:'item',class:'EntityItem',hitbox:{x:0.25,y:0.25},server:{behaviors:[]},client:{behaviors:[]}}",
         };
@@ -171,7 +174,8 @@ namespace Vintagestory.StandIn
         {
             var air = new Block { Id = 0, Code = new AssetLocation("game:air"), Replaceable = 9999, Attributes = new JsonObject(null) };
             var rock = new Block { Id = 1, Code = new AssetLocation("game:rock"), CollisionBoxes = new[] { new Cuboidf(0, 0, 0, 1, 1, 1) }, Attributes = new JsonObject(null) };
-            side.Blocks.Add(air); side.Blocks.Add(rock);
+            var grass = new Block { Id = 2, Code = new AssetLocation("game:tallgrass"), Replaceable = 6000, Attributes = new JsonObject(null) };
+            side.Blocks.Add(air); side.Blocks.Add(rock); side.Blocks.Add(grass);
             foreach (var j in GameEntities) AddEntityType(side, "game", JObject.Parse(j));
             foreach (var j in GameItems) AddItem(side, "game", JObject.Parse(j));
             foreach (var kv in Assets.OrderBy(k => k.Key))

@@ -138,11 +138,14 @@ namespace Vintagestory.StandIn
         public IClientPlayer Player => client.Game.LocalPlayer?.Client;
         public void AddCameraShake(float strength) { lock (CameraShakes) CameraShakes.Add(strength); }
 
-        /// <summary>Asks the server to make the own player's plain attack on the selected entity.</summary>
+        /// <summary>The own player's attack on the selected entity: the held item hears OnAttackingWith here, and the server makes the plain attack.</summary>
         public bool TryAttackEntity(EntitySelection sele)
         {
-            if (sele?.Entity == null || client.Game.LocalPlayer == null) return false;
-            return client.Game.ServerAttack(client.Game.LocalPlayer, sele.Entity.EntityId);
+            var lp = client.Game.LocalPlayer;
+            if (sele?.Entity == null || lp?.Client?.Entity == null) return false;
+            var slot = lp.Client.Inventories.ActiveHotbarSlot;
+            slot.Itemstack?.Collectible.OnAttackingWith(this, lp.Client.Entity, sele.Entity, slot);
+            return client.Game.ServerAttack(lp, sele.Entity.EntityId);
         }
     }
 
