@@ -219,7 +219,7 @@ namespace LHInsignia.Tests
             g.Give(p, "lhinsignia:arrow-broadhead", 1);
             g.Give(p, "lhinsignia:arrow-blunt", 2);
             Assert.Equal(new[] { "+2 piercing damage", "50% chance to break on impact", "+25% damage to animals",
-                "Bleeding: 0.5 per second for 4 s (60% less through armour)", "Poison after 2 s: 0.5 damage over 6 s",
+                "Bleeding: 0.5 per second for 4 s (60% less through armour)", "Poison after 2 s: 0.5 damage every 1.5 s for 6 s",
                 "Lost when it hits a body", "Stopped by armour of tier 3 or higher" }, Lines(g.Tooltip(p, 1)));
             Assert.Equal(new[] { "+1 piercing damage", "10% chance to break on impact", "Damage tier -1", "Non-lethal",
                 "Knockback x1.5", "Slows by 40% for 1 s" }, Lines(g.Tooltip(p, 2)));

@@ -425,7 +425,7 @@ namespace LHInsignia.Tests
             slot.Itemstack = made.Itemstack;
             G.Sync();
             Assert.Equal("Dagger (poisoned)", Name(p));
-            Assert.Contains("Poisoned for 2 more hours: 5 damage over 12 s", G.Tooltip(p));
+            Assert.Contains("Poisoned for 2 more hours: 5 damage every 1.5 s for 12 s", G.Tooltip(p));
             var wolf = Wolf(0, 1.5);
             G.ServerAttack(p, wolf.EntityId);
             G.Tick(1900);

@@ -27,7 +27,8 @@ namespace Vintagestory.StandIn
         public IEnumerable<InventoryBase> All => new[] { Hotbar, Backpack, Character };
     }
 
-    public class ServerPlayer : IServerPlayer
+    /// <summary>What a player is on either side: its entity, inventories and crosshair.</summary>
+    public abstract class PlayerBase : IPlayer
     {
         public string PlayerUID { get; set; }
         public string PlayerName { get; set; }
@@ -36,6 +37,10 @@ namespace Vintagestory.StandIn
         public IPlayerInventoryManager InventoryManager => Inventories;
         public EntitySelection CurrentEntitySelection { get; set; }
         public BlockSelection CurrentBlockSelection { get; set; }
+    }
+
+    public class ServerPlayer : PlayerBase, IServerPlayer
+    {
         public string LanguageCode => "en";
         public EnumClientState ConnectionState { get; set; } = EnumClientState.Playing;
         public readonly HashSet<string> Privileges = new() { "attackplayers", "attackcreatures" };
@@ -49,16 +54,7 @@ namespace Vintagestory.StandIn
         public void SendMessage(int groupId, string message, EnumChatType chatType, string data = null) { lock (Messages) Messages.Add((groupId, message)); }
     }
 
-    public class ClientPlayer : IClientPlayer
-    {
-        public string PlayerUID { get; set; }
-        public string PlayerName { get; set; }
-        public EntityPlayer Entity { get; set; }
-        public readonly PlayerInventories Inventories = new();
-        public IPlayerInventoryManager InventoryManager => Inventories;
-        public EntitySelection CurrentEntitySelection { get; set; }
-        public BlockSelection CurrentBlockSelection { get; set; }
-    }
+    public class ClientPlayer : PlayerBase, IClientPlayer { }
 
     /// <summary>A joined player: its server side, its client side when it has one, and what it is doing with its mouse buttons.</summary>
     public class JoinedPlayer

@@ -67,7 +67,7 @@ namespace Vintagestory.StandIn
             side.Scheduler.RunDue(ElapsedMilliseconds);
             foreach (var e in side.Entities.Values.ToArray())
             {
-                if (e.Alive || e is EntityProjectileBase) e.OnGameTick(dt);
+                if (e.Alive || e is EntityPlayer || e is EntityProjectileBase) e.OnGameTick(dt);
                 if (e.AnimManager is AnimationManager am) am.Expire();
             }
             foreach (var p in Players)
