@@ -50,21 +50,24 @@ namespace Vintagestory.API.MathTools
         public override string ToString() => $"{X}, {Y}, {Z}";
     }
 
-    /// <summary>Position, facing and motion of an entity; motion is in blocks per 1/60 s.</summary>
+    /// <summary>
+    /// Position, facing and motion of an entity; motion is in blocks per 1/60 s. A level look has
+    /// Pitch pi: pi minus the pitch is the look's elevation, as the mod's shield cover reads it.
+    /// </summary>
     public class EntityPos
     {
         public double X, Y, Z;
-        public float Yaw, Pitch, Roll;
+        public float Yaw, Pitch = (float)Math.PI, Roll;
         public Vec3d Motion = new Vec3d();
         public Vec3d XYZ => new Vec3d(X, Y, Z);
         public BlockPos AsBlockPos => new BlockPos((int)Math.Floor(X), (int)Math.Floor(Y), (int)Math.Floor(Z));
         public void SetPos(double x, double y, double z) { X = x; Y = y; Z = z; }
         public void SetFrom(EntityPos p) { X = p.X; Y = p.Y; Z = p.Z; Yaw = p.Yaw; Pitch = p.Pitch; Roll = p.Roll; Motion.Set(p.Motion); }
-        /// <summary>Yaw 0 looks along +Z, yaw pi/2 along +X; a positive pitch looks down.</summary>
+        /// <summary>Yaw 0 looks along +Z, yaw pi/2 along +X; a pitch above pi looks down.</summary>
         public Vec3f GetViewVector()
         {
-            double cp = Math.Cos(Pitch);
-            return new Vec3f((float)(Math.Sin(Yaw) * cp), (float)-Math.Sin(Pitch), (float)(Math.Cos(Yaw) * cp));
+            double elevation = Math.PI - Pitch, cp = Math.Cos(elevation);
+            return new Vec3f((float)(Math.Sin(Yaw) * cp), (float)Math.Sin(elevation), (float)(Math.Cos(Yaw) * cp));
         }
         public float SquareDistanceTo(EntityPos p) => (float)((X - p.X) * (X - p.X) + (Y - p.Y) * (Y - p.Y) + (Z - p.Z) * (Z - p.Z));
         public float DistanceTo(EntityPos p) => (float)Math.Sqrt(SquareDistanceTo(p));

@@ -162,10 +162,13 @@ namespace LHInsignia.Tests
             g.Teleport(Ae, 0.5, 3, 1.5);
             g.Teleport(Be, 0.5, 0, 2);
             Assert.Equal(4, Took(() => g.ServerAttack(A, Be.EntityId)));   // from overhead
+            g.Look(Be, (float)Math.PI, -1.4f);
+            Assert.Equal(2, Took(() => g.ServerAttack(A, Be.EntityId)));   // overhead, shield raised to it
+            g.Look(Be, (float)Math.PI);
             Sneak(B, false);
             Roll(0.4);
             Assert.Equal(2, Took());                      // passive chance 0.5
-            Assert.Equal((-5, "2 of 4 damage blocked by shield (passive)"), B.Server.Messages.Single());
+            Assert.Equal((-5, "2 of 4 damage blocked by shield (passive)"), B.Server.Messages.Last());
             Sneak(B, true);
             Roll(0.5);
             g.Give(A, "lhinsignia:flail");

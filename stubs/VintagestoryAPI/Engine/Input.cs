@@ -47,10 +47,10 @@ namespace Vintagestory.StandIn
             return stack;
         }
 
-        /// <summary>Turns an entity (on both sides) to look with yaw and pitch in radians.</summary>
+        /// <summary>Turns an entity (on both sides) to look with yaw and pitch in radians; pitch 0 is level, a positive pitch looks down.</summary>
         public void Look(Entity e, float yaw, float pitch = 0)
         {
-            foreach (var x in new[] { e, ClientEntity(e) }) if (x != null) { x.Pos.Yaw = yaw; x.Pos.Pitch = pitch; }
+            foreach (var x in new[] { e, ClientEntity(e) }) if (x != null) { x.Pos.Yaw = yaw; x.Pos.Pitch = (float)Math.PI + pitch; }
             if (LocalPlayer?.Server.Entity == e) Client.MouseYaw = yaw;
         }
 
