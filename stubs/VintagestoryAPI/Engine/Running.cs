@@ -75,7 +75,7 @@ namespace Vintagestory.StandIn
                 var ent = side == Server ? p.Server.Entity : p.Client?.Entity;
                 if (ent == null || !ent.Alive || (side == Client && !p.IsLocal)) continue;
                 var inv = side == Server ? p.Server.Inventories : p.Client.Inventories;
-                HeldAnimations(ent, inv);
+                HeldAnimations(ent, inv, ent.Controls.RightMouseDown || (side == Server ? p.ServerUse : p.ClientUse) != null);
                 foreach (var slot in new[] { inv.ActiveHotbarSlot, inv.Hotbar[10] })
                     slot?.Itemstack?.Collectible.OnHeldIdle(slot, ent);
                 StepUse(p, side, ent);
@@ -93,17 +93,17 @@ namespace Vintagestory.StandIn
 
         /// <summary>
         /// The held item's animations, asked each step and played: idle for the right hand, use while
-        /// the right button is in use, and while the left button is held the hit again whenever the
+        /// the right button is held or its use runs, and while the left button is held the hit again whenever the
         /// last one has run out (the game keeps swinging).
         /// </summary>
-        void HeldAnimations(EntityPlayer e, PlayerInventories inv)
+        void HeldAnimations(EntityPlayer e, PlayerInventories inv, bool inUse)
         {
             var slot = inv.ActiveHotbarSlot;
             var item = slot?.Itemstack?.Collectible;
             var pam = e.TpAnimManager;
             if (item != null && e.Controls.LeftMouseDown && !pam.IsHeldHitActive(1f)) pam.StartHeldHitAnim(item.GetHeldTpHitAnimation(slot, e));
             pam.StartHeldIdleAnim(item?.GetHeldTpIdleAnimation(slot, e, EnumHand.Right));
-            string use = item?.GetHeldTpUseAnimation(slot, e);
+            string use = inUse ? item?.GetHeldTpUseAnimation(slot, e) : null;
             if (use != null || pam.lastRunningHeldUseAnimation != null) pam.StartHeldUseAnim(use);
         }
 
