@@ -284,7 +284,7 @@ namespace LHInsignia.Tests
         }
 
         [Fact]
-        public void ShockOnlyWithinOneAndAHalfSecondsAfterDismountAndDeathClearsIt()
+        public void ShockOnlyWithinOneAndAHalfSecondsAfterDismountAndJoiningOrDeathClearsIt()
         {
             var g = Start(10);
             var ann = g.Join("ann");
@@ -303,6 +303,9 @@ namespace LHInsignia.Tests
             g.Tick(400);
             Assert.True(LHUnhorsedSystem.IsShocked(ann.Server.Entity));
             Assert.False(LHUnhorsedSystem.IsShocked(bob.Server.Entity));
+            g.Rejoin(ann); // joining clears it too
+            Assert.False(LHUnhorsedSystem.IsShocked(ann.Server.Entity));
+            g.Server.GetModSystem<LHUnhorsedSystem>().Shock(ann.Server.Entity);
             g.Kill(ann.Server.Entity);
             Assert.False(LHUnhorsedSystem.IsShocked(ann.Server.Entity));
             Assert.Equal(1f, ann.Server.Entity.Stats.GetBlended("walkspeed"));
