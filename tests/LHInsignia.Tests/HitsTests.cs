@@ -208,9 +208,12 @@ namespace LHInsignia.Tests
             g.RightDown(A); g.RightUp(A);                 // 0.4 misses the disarm chance of 0.35
             Assert.Contains("lhpullfail", g.ErrorCodes(A));
             Roll(0.3);
+            Sneak(B, true);
             g.Tick(1100);
+            Assert.True(Be.AnimManager.IsAnimationActive("raiseshield-left"));
             g.RightDown(A); g.RightUp(A);
             Assert.Null(B.Server.Inventories.Hotbar[10].Itemstack);
+            Assert.False(Be.AnimManager.IsAnimationActive("raiseshield-left"));   // the flung shield's raise stops
             var item = g.Server.Entities.Values.OfType<EntityItem>().Single();
             Assert.Equal("lhinsignia:shield", item.Itemstack.Collectible.Code.ToString());
             Assert.Equal(Be.PlayerUID, item.WatchedAttributes.GetString("byPlayerUid"));
