@@ -52,7 +52,7 @@ namespace LHInsignia.Tests
             var b = bob.Server.Entity;
             Assert.Null(b.MountedOn);
             Assert.True(g.Health(b) < 100 - 10);
-            Assert.True(b.Pos.Z > 45, "pushed along the charge, harder than the knockback alone");
+            Assert.True(b.Pos.Z > 23, "pushed along the charge, harder than the knockback alone");
             Assert.Equal(-0.5f, b.Stats["walkspeed"].ValuesByKey["lhlanceslow"].Value);
             Assert.Contains("lhlanceslow", g.ErrorCodes(bob));
             Assert.Contains("lhlancehit", g.ErrorCodes(ann));
@@ -124,7 +124,7 @@ namespace LHInsignia.Tests
             g.Tick(2500);
             Assert.Equal(new float[] { 20, 20, 20 }, new[] { walled, beside, above }.Select(g.Health));
             Assert.Equal(40 - 22, g.Health(ahead));
-            Assert.True(ahead.Pos.Z > 35, "pushed by motion");
+            Assert.True(ahead.Pos.Z > 16.8, "pushed by motion");
             Assert.Equal(-0.5f, ahead.Stats["walkspeed"].ValuesByKey["lhlanceslow"].Value);
         }
 

@@ -157,7 +157,11 @@ namespace Vintagestory.StandIn
             if (m.Y <= 0 && Solid(nx, ny, nz)) { ny = Math.Floor(ny) + 1; m.Y = 0; e.OnGround = true; }
             else e.OnGround = m.Y <= 0 && Solid(nx, ny - 0.01, nz);
             e.Pos.SetPos(nx, ny, nz);
-            if (e.OnGround) { double fr = Math.Pow(0.6, k); m.X *= fr; m.Z *= fr; if (Math.Abs(m.X) < 1e-4) m.X = 0; if (Math.Abs(m.Z) < 1e-4) m.Z = 0; }
+            // ground friction, and in the air a drag that carries a push about five times its motion (the mod's 0.2 motion per block)
+            double fr = Math.Pow(e.OnGround ? 0.6 : 0.8, k);
+            m.X *= fr; m.Z *= fr;
+            if (Math.Abs(m.X) < 1e-4) m.X = 0;
+            if (Math.Abs(m.Z) < 1e-4) m.Z = 0;
         }
 
         bool Solid(double x, double y, double z)
