@@ -30,7 +30,8 @@ namespace Vintagestory.StandIn
         public readonly ServerSide Server;
         public readonly ClientSide Client;
         public readonly int Seed;
-        public long ElapsedMilliseconds { get; private set; }
+        /// <summary>The world clock; a world that was just joined has already run for a while, so no stamp of 0 reads as "now".</summary>
+        public long ElapsedMilliseconds { get; private set; } = 100000;
         public double StartHours = 24;
         public readonly HashSet<string> ModIds = new();
         /// <summary>Text assets of the loaded mods by "domain:path"; AssetFiles lists every asset file, binary ones too.</summary>
