@@ -1,7 +1,7 @@
 /*
  * Jobs 3 to 9 (swing cycle, hit window, damage rules, shield pull, animations and tooltip,
  * fatigue, held-weapon stats), then the rules under them: LHCooldown, LHCombat, the props
- * readers' defaults. The clock is moved past 0 first: a stamp of 0 reads as unset.
+ * readers' defaults, LHStandYield. The clock is moved past 0 first: a stamp of 0 reads as unset.
  */
 using System.Linq;
 using System.Text;
@@ -386,6 +386,24 @@ namespace LHInsignia.Tests
             var wolf = g.Spawn("game:wolf", 0, 0, 0);
             wolf.Attributes.SetLong("k", 5000);
             Assert.Equal((5000L, 0L, 0L), (LHCooldown.Stamp(wolf, "k", 6000), LHCooldown.Stamp(wolf, "k", 4000), wolf.Attributes.GetLong("k", -1)));
+        }
+
+        [Fact]
+        public void StandYieldGivesWayToStandsTakersAndCtrlUseOnAttachables()
+        {
+            var g = Start();
+            var e = g.Join("ann").Server.Entity;
+            EntitySelection Sel(Entity t) => new EntitySelection { Entity = t };
+            var wolf = g.Spawn("game:wolf", 0, 0, 2);
+            Assert.False(LHStandYield.Yield(e, Sel(wolf)) || LHStandYield.Yield(e, null) || LHStandYield.Yield(null, Sel(wolf)));
+            Assert.True(LHStandYield.Yield(e, Sel(g.Spawn("game:armorstand", 0, 0, 3))));
+            wolf.AddBehavior(new EntityBehaviorAttachable(wolf));
+            Assert.False(LHStandYield.Yield(e, Sel(wolf)));
+            e.Controls.CtrlKey = true;
+            Assert.True(LHStandYield.Yield(e, Sel(wolf)));
+            e.Controls.CtrlKey = false;
+            wolf.Properties.Attributes = new JsonObject(JObject.Parse("{lhTakesItems:true}"));
+            Assert.True(LHStandYield.Yield(e, Sel(wolf)));
         }
 
         [Fact]
