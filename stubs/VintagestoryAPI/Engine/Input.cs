@@ -18,14 +18,7 @@ namespace Vintagestory.StandIn
     public partial class StandInGame
     {
         /// <summary>Puts a stack of the item code into a slot of the player's hotbar (index 10 is the left hand) on the server.</summary>
-        public ItemStack Give(JoinedPlayer p, string code, int slot = 0, int size = 1)
-        {
-            var c = Server.Collectible(new AssetLocation(code)) ?? throw new ArgumentException("No item " + code);
-            var stack = new ItemStack(c, size);
-            p.Server.Inventories.Hotbar[slot].Itemstack = stack;
-            Sync();
-            return stack;
-        }
+        public ItemStack Give(JoinedPlayer p, string code, int slot = 0, int size = 1) => GiveInto(p, "hotbar", slot, code, size);
 
         /// <summary>Puts an item into an inventory slot ("hotbar", "backpack", "character").</summary>
         public ItemStack GiveInto(JoinedPlayer p, string inventory, int slot, string code, int size = 1)
@@ -188,7 +181,6 @@ namespace Vintagestory.StandIn
         public bool RightDown(JoinedPlayer p)
         {
             if (p.IsLocal && !Client.RaiseAction(EnumEntityAction.RightMouseDown, true)) return false;
-            p.RightHeld = true;
             SetControl(p, EnumEntityAction.RightMouseDown, true);
             if (p.IsLocal) p.ClientUse = StartUse(p.Client.Entity, p.Client.Inventories.ActiveHotbarSlot, p.Client.CurrentBlockSelection, p.Client.CurrentEntitySelection);
             p.ServerUse = StartUse(p.Server.Entity, p.Server.Inventories.ActiveHotbarSlot, p.Server.CurrentBlockSelection, p.Server.CurrentEntitySelection);
@@ -208,7 +200,6 @@ namespace Vintagestory.StandIn
         /// <summary>Right button released: OnHeldInteractCancel(ReleasedMouse), and if that agrees, OnHeldInteractStop, on the client then the server.</summary>
         public void RightUp(JoinedPlayer p)
         {
-            p.RightHeld = false;
             SetControl(p, EnumEntityAction.RightMouseDown, false);
             if (p.IsLocal) p.ClientUse = Release(p.ClientUse, p.Client.Entity, p.Client);
             p.ServerUse = Release(p.ServerUse, p.Server.Entity, p.Server);
@@ -219,23 +210,21 @@ namespace Vintagestory.StandIn
         public void CancelUse(JoinedPlayer p, EnumItemUseCancelReason reason)
         {
             foreach (var (use, e, pl) in new[] { (p.ClientUse, (EntityAgent)p.Client?.Entity, (IPlayer)p.Client), (p.ServerUse, p.Server.Entity, p.Server) })
-            {
-                if (use == null || e == null) continue;
-                float secs = (ElapsedMilliseconds - use.StartMs) / 1000f;
-                if (use.Item.OnHeldInteractCancel(secs, use.Slot, e, pl.CurrentBlockSelection, pl.CurrentEntitySelection, reason))
-                    use.Item.OnHeldInteractStop(secs, use.Slot, e, pl.CurrentBlockSelection, pl.CurrentEntitySelection);
-            }
+                if (use != null && e != null) Cancel(use, e, pl, reason);
             p.ClientUse = p.ServerUse = null;
             Sync();
         }
 
-        Use Release(Use use, EntityAgent e, IPlayer pl)
+        /// <summary>A release ends the use unless the item refuses the cancel; then the use runs on.</summary>
+        Use Release(Use use, EntityAgent e, IPlayer pl) => use == null || e == null || Cancel(use, e, pl, EnumItemUseCancelReason.ReleasedMouse) ? null : use;
+
+        /// <summary>OnHeldInteractCancel for the reason, and if the item agrees, OnHeldInteractStop; says whether it agreed.</summary>
+        bool Cancel(Use use, EntityAgent e, IPlayer pl, EnumItemUseCancelReason reason)
         {
-            if (use == null || e == null) return null;
             float secs = (ElapsedMilliseconds - use.StartMs) / 1000f;
-            if (!use.Item.OnHeldInteractCancel(secs, use.Slot, e, pl.CurrentBlockSelection, pl.CurrentEntitySelection, EnumItemUseCancelReason.ReleasedMouse)) { use.Released = true; return use; }
+            if (!use.Item.OnHeldInteractCancel(secs, use.Slot, e, pl.CurrentBlockSelection, pl.CurrentEntitySelection, reason)) return false;
             use.Item.OnHeldInteractStop(secs, use.Slot, e, pl.CurrentBlockSelection, pl.CurrentEntitySelection);
-            return null;
+            return true;
         }
 
         /// <summary>Each step of a running use: OnHeldInteractStep; false ends the use with OnHeldInteractStop.</summary>
@@ -245,17 +234,9 @@ namespace Vintagestory.StandIn
             if (use == null) return;
             IPlayer pl = side == Server ? p.Server : p.Client;
             float secs = (ElapsedMilliseconds - use.StartMs) / 1000f;
-            if (use.Slot.Itemstack?.Collectible != use.Item) { CancelUseOn(p, side, e, use, secs); return; }
-            if (use.Item.OnHeldInteractStep(secs, use.Slot, e, pl.CurrentBlockSelection, pl.CurrentEntitySelection)) return;
-            use.Item.OnHeldInteractStop(secs, use.Slot, e, pl.CurrentBlockSelection, pl.CurrentEntitySelection);
-            if (side == Server) p.ServerUse = null; else p.ClientUse = null;
-        }
-
-        void CancelUseOn(JoinedPlayer p, GameSide side, EntityPlayer e, Use use, float secs)
-        {
-            IPlayer pl = side == Server ? p.Server : p.Client;
-            if (use.Item.OnHeldInteractCancel(secs, use.Slot, e, pl.CurrentBlockSelection, pl.CurrentEntitySelection, EnumItemUseCancelReason.MovedAway))
-                use.Item.OnHeldInteractStop(secs, use.Slot, e, pl.CurrentBlockSelection, pl.CurrentEntitySelection);
+            if (use.Slot.Itemstack?.Collectible != use.Item) Cancel(use, e, pl, EnumItemUseCancelReason.MovedAway);
+            else if (use.Item.OnHeldInteractStep(secs, use.Slot, e, pl.CurrentBlockSelection, pl.CurrentEntitySelection)) return;
+            else use.Item.OnHeldInteractStop(secs, use.Slot, e, pl.CurrentBlockSelection, pl.CurrentEntitySelection);
             if (side == Server) p.ServerUse = null; else p.ClientUse = null;
         }
 

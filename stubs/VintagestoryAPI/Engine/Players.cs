@@ -63,7 +63,6 @@ namespace Vintagestory.StandIn
         public ClientPlayer Client;
         public bool IsLocal;
         internal Use ServerUse, ClientUse;
-        internal bool RightHeld;
     }
 
     /// <summary>A held right-button use on one side.</summary>
@@ -72,6 +71,5 @@ namespace Vintagestory.StandIn
         public long StartMs;
         public CollectibleObject Item;
         public ItemSlot Slot;
-        public bool Released;
     }
 }
