@@ -70,7 +70,7 @@ namespace Vintagestory.API.Common.Entities
         /// <summary>Activity name to end time in world milliseconds.</summary>
         public readonly Dictionary<string, long> Activities = new();
 
-        protected Entity() { Stats = new EntityStats(this); AnimManager = new AnimationManager(this); }
+        protected Entity() { Stats = new EntityStats(); AnimManager = new AnimationManager(this); }
 
         public virtual bool IsInteractable => true;
         public virtual Vec3d LocalEyePos => new Vec3d(0, Properties?.EyeHeight ?? 1.5, 0);
@@ -201,9 +201,7 @@ namespace Vintagestory.API.Common
 
     public class EntityStats
     {
-        readonly Entity entity;
         readonly Dictionary<string, EntityFloatStats> stats = new();
-        public EntityStats(Entity entity) { this.entity = entity; }
 
         public EntityFloatStats this[string category]
         {

@@ -310,16 +310,13 @@ namespace Vintagestory.StandIn
                 var slot = e.RightHandItemSlot;
                 if (slot?.Itemstack == null) continue;
                 var esr = e.Properties.Client.Renderer as EntityShapeRenderer;
-                if (esr == null || !ReferenceEquals(EntityOf(esr), e)) e.Properties.Client.Renderer = esr = new EntityShapeRenderer(e, Client);
+                if (esr == null) e.Properties.Client.Renderer = esr = new EntityShapeRenderer(e, Client);
                 var info = new ItemRenderInfo { ModelRef = new MultiTextureMeshRef(), Transform = new ModelTransform() };
                 slot.Itemstack.Collectible.OnBeforeRender(Client, slot.Itemstack, EnumItemRenderTarget.HandTp, ref info);
                 esr.RenderItem(dt, false, slot.Itemstack, new AttachmentPointAndPose { AttachPoint = new AttachmentPoint { Code = "RightHand" } }, info);
             }
             foreach (var r in rs.Where(r => r.Stage != EnumRenderStage.Before).OrderBy(r => r.Stage).ThenBy(r => r.R.RenderOrder)) r.R.OnRenderFrame(dt, r.Stage);
         }
-
-        static readonly System.Reflection.FieldInfo esrEntity = typeof(EntityShapeRenderer).GetField("entity", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-        static Entity EntityOf(EntityShapeRenderer esr) => esrEntity.GetValue(esr) as Entity;
 
         public class Seat : IMountableSeat
         {
