@@ -135,7 +135,6 @@ namespace Vintagestory.API.Common
 
     public class Block : CollectibleObject
     {
-        public int BlockId => Id;
         public Cuboidf[] CollisionBoxes;
         public int Replaceable;
         public AssetLocation[] DropCodes;

@@ -55,7 +55,6 @@ namespace Vintagestory.API.Datastructures
         public void SetString(string key, string value) => Put(key, value);
         public ITreeAttribute GetTreeAttribute(string key) => Get<ITreeAttribute>(key, null);
         public void SetAttribute(string key, object value) => Put(key, value);
-        public object GetAttribute(string key) => values.TryGetValue(key, out var v) ? v : null;
 
         public ITreeAttribute Clone()
         {
@@ -77,7 +76,6 @@ namespace Vintagestory.API.Datastructures
     {
         readonly HashSet<string> dirty = new();
         protected override void Changed(string key) { lock (dirty) dirty.Add(key); }
-        public void MarkPathDirty(string key) => Changed(key);
 
         /// <summary>Copies the keys changed since the last call into the other side's tree, without marking them there.</summary>
         public void SyncChangesInto(SyncedTreeAttribute other)
@@ -101,7 +99,6 @@ namespace Vintagestory.API.Datastructures
         public JsonObject(JToken token) { Token = token; }
         public bool Exists => Token != null && Token.Type != JTokenType.Null && Token.Type != JTokenType.Undefined;
         public JsonObject this[string key] => new JsonObject(Token is JObject o ? o[key] : null);
-        public bool KeyExists(string key) => Token is JObject o && o.ContainsKey(key);
 
         public string AsString(string defaultValue = null) => Exists && Token.Type != JTokenType.Object && Token.Type != JTokenType.Array ? Token.ToString() : defaultValue;
         public float AsFloat(float defaultValue = 0) => Exists && (Token.Type == JTokenType.Float || Token.Type == JTokenType.Integer) ? (float)Token : defaultValue;
@@ -109,7 +106,6 @@ namespace Vintagestory.API.Datastructures
         public int AsInt(int defaultValue = 0) => Exists && (Token.Type == JTokenType.Float || Token.Type == JTokenType.Integer) ? (int)(double)Token : defaultValue;
         public bool AsBool(bool defaultValue = false) => Exists && Token.Type == JTokenType.Boolean ? (bool)Token : defaultValue;
         public T[] AsArray<T>(T[] defaultValue = null, string defaultDomain = null) => Exists && Token is JArray a ? a.Select(x => x.ToObject<T>()).ToArray() : defaultValue;
-        public T AsObject<T>(T defaultValue = default) => Exists ? Token.ToObject<T>() : defaultValue;
         public override string ToString() => Token?.ToString() ?? "";
     }
 }

@@ -15,7 +15,6 @@ namespace Vintagestory.API.MathTools
         public Vec3d Add(Vec3d v) => Add(v.X, v.Y, v.Z);
         public Vec3d AddCopy(double x, double y, double z) => new Vec3d(X + x, Y + y, Z + z);
         public Vec3d SubCopy(Vec3d v) => new Vec3d(X - v.X, Y - v.Y, Z - v.Z);
-        public Vec3d Mul(double f) { X *= f; Y *= f; Z *= f; return this; }
         public Vec3d Set(double x, double y, double z) { X = x; Y = y; Z = z; return this; }
         public Vec3d Set(Vec3d v) => Set(v.X, v.Y, v.Z);
         public Vec3d Clone() => new Vec3d(X, Y, Z);
@@ -79,8 +78,6 @@ namespace Vintagestory.API.MathTools
         public Cuboidf() { }
         public Cuboidf(float x1, float y1, float z1, float x2, float y2, float z2) { X1 = x1; Y1 = y1; Z1 = z1; X2 = x2; Y2 = y2; Z2 = z2; }
         public float XSize => X2 - X1;
-        public float YSize => Y2 - Y1;
-        public float ZSize => Z2 - Z1;
     }
 
     public class Matrixf

@@ -30,16 +30,6 @@ namespace Vintagestory.StandIn
             return stack;
         }
 
-        /// <summary>Gives a non-player agent an item in its right (or left) hand.</summary>
-        public ItemStack GiveAgent(Entity agent, string code, bool left = false)
-        {
-            var a = (EntityAgent)agent;
-            var stack = new ItemStack(Server.Collectible(new AssetLocation(code)));
-            (left ? a.OwnLeftHand : a.OwnRightHand).Itemstack = stack;
-            Sync();
-            return stack;
-        }
-
         /// <summary>Turns an entity (on both sides) to look with yaw and pitch in radians; pitch 0 is level, a positive pitch looks down.</summary>
         public void Look(Entity e, float yaw, float pitch = 0)
         {

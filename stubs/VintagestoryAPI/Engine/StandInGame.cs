@@ -295,6 +295,5 @@ namespace Vintagestory.StandIn
 
         /// <summary>The client's mirror of a server entity, by id.</summary>
         public Entity ClientEntity(Entity serverEntity) => serverEntity == null ? null : Client.World.GetEntityById(serverEntity.EntityId);
-        public Entity ServerEntity(Entity clientEntity) => clientEntity == null ? null : Server.World.GetEntityById(clientEntity.EntityId);
     }
 }
