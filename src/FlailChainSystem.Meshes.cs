@@ -28,6 +28,7 @@ namespace LHArmory {
       return m;
     }
 
+    /// <summary>Loads, tesselates and uploads one shape; null when the shape is missing.</summary>
     MultiTextureMeshRef Upload(CollectibleObject item, AssetLocation loc) {
       var sh = loc == null ? null : Shape.TryGet(capi, loc);
       if (sh == null) return null;

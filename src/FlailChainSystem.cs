@@ -120,12 +120,7 @@ namespace LHArmory {
       if (guiMeshes.TryGetValue(k, out var m)) return m;
       m = null;
       try {
-        var sh = Shape.TryGet(capi, p.Gui);
-        if (sh != null) {
-          MeshData md;
-          capi.Tesselator.TesselateShape(item, sh, out md);
-          m = capi.Render.UploadMultiTextureMesh(md);
-        }
+        m = Upload(item, p.Gui);
       } catch (Exception e) { capi.Logger.Warning("[lhinsignia] flail gui mesh: {0}", e); m = null; }
       guiMeshes[k] = m;
       return m;
