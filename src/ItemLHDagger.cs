@@ -85,7 +85,8 @@ namespace LHArmory
             if (!LHCombat.CanHit(world.Api, byEntity, target)) return;
             EntityBehaviorHealth bh = target.GetBehavior<EntityBehaviorHealth>();
             if (bh == null) return;
-            // Any poison effect with ticks left blocks a new one, so hits never stack poison.
+            // Any poison effect with ticks left blocks a new one, at the hit and again when the
+            // delayed poison lands, so hits never stack poison.
             foreach (DamageOverTimeEffect eff in bh.ActiveDoTEffects)
                 if (eff.EffectType == EnumDamageOverTimeEffectType.Poison && eff.TicksLeft > 0) return; // не двоим яд
             long id = target.EntityId;
@@ -95,6 +96,8 @@ namespace LHArmory
                 // captured reference.
                 Entity live = world.GetEntityById(id) ?? target;
                 if (!live.Alive || !(live.GetBehavior<EntityBehaviorHealth>() is EntityBehaviorHealth b)) return;
+                foreach (DamageOverTimeEffect eff in b.ActiveDoTEffects)
+                    if (eff.EffectType == EnumDamageOverTimeEffectType.Poison && eff.TicksLeft > 0) return;
                 // About one tick per 1.5 s, at least one, e.g. 12 s gives 8 ticks.
                 int ticks = System.Math.Max(1, (int)System.Math.Round(pSeconds / 1.5f));
                 b.ApplyDoTEffect(EnumDamageSource.Internal, EnumDamageType.Poison, 0, pDamage, System.TimeSpan.FromSeconds(pSeconds), ticks, EnumDamageOverTimeEffectType.Poison);

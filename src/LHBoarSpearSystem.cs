@@ -48,6 +48,10 @@ namespace LHArmory
         /// </summary>
         readonly Dictionary<long, (Vec3d pos, long time)> lastPos = new Dictionary<long, (Vec3d, long)>();
         /// <summary>
+        /// This tick's new baselines, moved into lastPos once every braced player has scanned.
+        /// </summary>
+        readonly Dictionary<long, (Vec3d pos, long time)> nextPos = new Dictionary<long, (Vec3d, long)>();
+        /// <summary>
         /// Entities hit by the spear: id maps to the entity, the server time in ms when slowing
         /// ends, and the motion multiplier applied on every tick until then.
         /// </summary>
@@ -154,6 +158,8 @@ namespace LHArmory
                     }
                     Scan(p, slot, item, now);
                 }
+                foreach (var kv in nextPos) lastPos[kv.Key] = kv.Value;
+                nextPos.Clear();
             }
             catch (Exception ex)
             {
@@ -186,8 +192,8 @@ namespace LHArmory
                 Vec3d now2 = e.ServerPos.XYZ;
                 bool had = lastPos.TryGetValue(e.EntityId, out var last);
                 // The baseline is stored before any filtering, so entities skipped this tick still
-                // get a speed on the next one.
-                lastPos[e.EntityId] = (now2.Clone(), now);
+                // get a speed on the next one; it replaces the old one after every scan of this tick.
+                nextPos[e.EntityId] = (now2.Clone(), now);
                 if (!had) continue;
                 double sec = (now - last.time) / 1000.0;
                 // Gaps over half a second give no speed; the entity simply waits for the next

@@ -251,6 +251,24 @@ namespace LHInsignia.Tests
         }
 
         [Fact]
+        public void ASecondBracedPlayerMeasuresSpeedSinceThePreviousTickToo()
+        {
+            var g = Start(9);
+            var ann = g.Join("ann");
+            var bob = g.Join("bob", 1.5, 0, 0, local: false);
+            foreach (var p in new[] { ann, bob }) g.Give(p, "lhinsignia:boarspear");
+            g.Tick(400);
+            foreach (var p in new[] { ann, bob }) { g.RightDown(p); g.RightUp(p); }
+            var wolf = (EntityAgent)g.Spawn("game:wolf", 1.5, 0, 8, (float)Math.PI);
+            Hp(wolf, 40);
+            wolf.Controls.Forward = true;
+            g.Tick(3000);
+            Assert.Equal(20, g.Health(wolf));
+            Assert.False(LHBoarSpearSystem.IsBraced(bob.Server.Entity));
+            Assert.True(LHBoarSpearSystem.IsBraced(ann.Server.Entity));
+        }
+
+        [Fact]
         public void UnhorsedRiderIsShockedCountedDownAndHeldBack()
         {
             var g = Start(9);

@@ -438,6 +438,21 @@ namespace LHInsignia.Tests
         }
 
         [Fact]
+        public void TwoDaggerHitsInsideThePoisonDelayPoisonOnce()
+        {
+            var p = Armed("dagger");
+            var slot = Hotbar(p)[0];
+            G.Give(p, "game:stick", 1);
+            slot.Itemstack = Coat(p, 2, Hotbar(p)[1], slot).Itemstack;
+            var wolf = Wolf(0, 1.5);
+            G.ServerAttack(p, wolf.EntityId);
+            G.Tick(750);
+            G.ServerAttack(p, wolf.EntityId);
+            G.Tick(2100);
+            Assert.Single(DoTs(wolf));
+        }
+
+        [Fact]
         public void DaggerPoisonSparesMachinesForbiddenTargetsAndRunsOutWithTheCalendar()
         {
             var p = Armed("dagger");
