@@ -199,9 +199,11 @@ namespace Vintagestory.API.Common
         public float GetBlended() => 1f + ValuesByKey.Values.Sum(v => v.Value);
     }
 
+    /// <summary>An entity's stats; like its watched attributes, the categories changed on the server reach its client copy at the next sync.</summary>
     public class EntityStats
     {
         readonly Dictionary<string, EntityFloatStats> stats = new();
+        readonly HashSet<string> dirty = new();
 
         public EntityFloatStats this[string category]
         {
@@ -211,13 +213,23 @@ namespace Vintagestory.API.Common
         public EntityStats Set(string category, string code, float value, bool persistent = false)
         {
             this[category].ValuesByKey[code] = new EntityStat<float> { Value = value, Persistent = persistent };
+            lock (dirty) dirty.Add(category);
             return this;
         }
 
         public EntityStats Remove(string category, string code)
         {
             if (stats.TryGetValue(category, out var s)) s.ValuesByKey.Remove(code);
+            lock (dirty) dirty.Add(category);
             return this;
+        }
+
+        public void SyncChangesInto(EntityStats other)
+        {
+            string[] keys;
+            lock (dirty) { keys = dirty.ToArray(); dirty.Clear(); }
+            foreach (var k in keys)
+                other.stats[k] = new EntityFloatStats { ValuesByKey = this[k].ValuesByKey.ToDictionary(kv => kv.Key, kv => new EntityStat<float> { Value = kv.Value.Value, Persistent = kv.Value.Persistent }) };
         }
 
         public float GetBlended(string category) => stats.TryGetValue(category, out var s) ? s.GetBlended() : 1f;

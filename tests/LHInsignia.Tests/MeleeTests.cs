@@ -319,6 +319,31 @@ namespace LHInsignia.Tests
         }
 
         [Fact]
+        public void TheServersSlowdownsMoveThePlayerOnHerOwnClient()
+        {
+            var (g, p) = Begin(1, "lhinsignia:zweihander");
+            var ce = p.Client.Entity;
+            Assert.Equal(0.9f, ce.Stats.GetBlended(Walk), 3);
+            for (int i = 0; i < 3; i++) { if (i > 0) g.Tick(2200); g.LeftClick(p); }
+            g.Tick(50);
+            Assert.Equal(-0.35f, ce.Stats.GetBlended(Walk), 3); // locked, held, tired
+            g.Tick(2200);
+            Assert.Equal(0.65f, ce.Stats.GetBlended(Walk), 3);
+            double Walked()
+            {
+                var from = ce.Pos.XYZ;
+                g.SetControl(p, EnumEntityAction.Forward, true);
+                g.Tick(1000);
+                g.SetControl(p, EnumEntityAction.Forward, false);
+                g.Tick(500);
+                return ce.Pos.XYZ.DistanceTo(from);
+            }
+            double tired = Walked();
+            g.Tick(9000);
+            Assert.Equal(0.65 / 0.9, tired / Walked(), 1);
+        }
+
+        [Fact]
         public void HeldWeaponStatsSumBothHandsAndFollowChanges()
         {
             var (g, p) = Begin(1, "lhinsignia:warhammer");

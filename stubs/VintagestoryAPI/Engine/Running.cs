@@ -215,6 +215,7 @@ namespace Vintagestory.StandIn
                 ce2.Alive = se.Alive;
                 ce2.Swimming = se.Swimming;
                 se.WatchedAttributes.SyncChangesInto(ce2.WatchedAttributes);
+                se.Stats.SyncChangesInto(ce2.Stats);
                 if (se is EntityAgent sag && ce2 is EntityAgent cag)
                 {
                     long mountId = sag.MountedOn?.Entity?.EntityId ?? 0;
