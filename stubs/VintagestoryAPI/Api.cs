@@ -208,8 +208,11 @@ namespace Vintagestory.API.Server
     public interface IServerNetworkChannel : INetworkChannel
     {
         new IServerNetworkChannel RegisterMessageType<T>();
+        IServerNetworkChannel SetMessageHandler<T>(NetworkClientMessageHandler<T> handler);
         void SendPacket<T>(T message, params IServerPlayer[] players);
     }
+
+    public delegate void NetworkClientMessageHandler<T>(IServerPlayer fromPlayer, T packet);
 
     public interface IServerNetworkAPI : INetworkAPI
     {

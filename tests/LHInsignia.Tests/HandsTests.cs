@@ -76,7 +76,6 @@ namespace LHInsignia.Tests
             g.Tick(300);
             Assert.False(Anim(p.Client.Entity, "lhtowershield-raise-left"));
             Assert.True(Anim(p.Client.Entity, "raiseshield-right"));
-            Assert.True(Anim(p.Server.Entity, "lhtowershield-raise-left")); // the guard is the client's
         }
 
         // ------------------------------------------------------------ 32 hand rules

@@ -1,11 +1,14 @@
 /*
  * Jobs 1 and 2: the mod starts on both sides, its classes resolve from the assets, and the
- * bridge links it to the core module and the knockout provider.
+ * bridge links it to the core module and the knockout provider, whose own-animation sync plays
+ * the registered families' animations of the own client on its server entity.
  */
+using System;
 using System.Linq;
 using LHArmory;
 using LHCore;
 using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
 using Vintagestory.StandIn;
 using Xunit;
 
@@ -52,6 +55,42 @@ namespace LHInsignia.Tests
             Assert.Null(LHBridge.ArmorStopped);
             Start(justice: true);
             Assert.True(LHWeaponKnockout.ClientHasProvider);
+        }
+
+        [Fact]
+        public void RegisteredFamiliesAnimationsOfTheOwnClientPlayOnItsServerEntity()
+        {
+            var g = Start();
+            var ann = g.Join("ann");
+            var bob = g.Join("bob", 0, 0, 2, local: false);
+            EntityPlayer se = ann.Server.Entity, be = bob.Server.Entity;
+            g.Look(be, (float)Math.PI);
+            g.LookAt(se, be.Pos.X, be.Pos.Y + 1, be.Pos.Z);
+            g.Give(ann, "lhinsignia:guisarme");
+            g.Give(ann, "lhinsignia:sword", 1);
+            g.Give(bob, "lhinsignia:sword");
+            g.Tick(1000);
+            g.RightDown(ann);
+            g.RightUp(ann);
+            g.Tick(100);
+            Assert.True(se.AnimManager.IsAnimationActive("lhguisarme-yank"));
+            g.SwitchSlot(ann, 1);
+            g.SetControl(ann, EnumEntityAction.LeftMouseDown, true);
+            g.Tick(600);
+            g.SetControl(ann, EnumEntityAction.LeftMouseDown, false);
+            Assert.Equal("lhweapon-cooldown-none", ann.Client.Entity.TpAnimManager.lastRunningHeldHitAnimation);
+            g.Tick(100);
+            Assert.DoesNotContain(se.TpAnimManager.Started, a => a.StartsWith("lhweapon"));
+            g.Give(ann, "lhinsignia:dagger", 10);
+            g.Tick(2000);
+            g.LeftClick(bob);
+            g.SetControl(ann, EnumEntityAction.Sneak, true);
+            g.Tick(60);
+            g.ServerAttack(bob, se.EntityId);
+            g.Tick(100);
+            Assert.True(se.AnimManager.IsAnimationActive("lhdagger-parry"));
+            g.Tick(600);
+            Assert.False(se.AnimManager.IsAnimationActive("lhdagger-parry"));
         }
     }
 }

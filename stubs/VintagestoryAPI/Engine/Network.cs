@@ -1,6 +1,7 @@
 /*
  * Stand-in for the game: network channels on both sides. A packet is serialised with protobuf-net
- * and delivered to the other side's handler when the game next syncs.
+ * and delivered to the other side's handler when the game next syncs; the server's handler is told
+ * which player sent it.
  */
 using System;
 using System.Collections.Generic;
@@ -14,7 +15,7 @@ namespace Vintagestory.StandIn
     public class Channel : IServerNetworkChannel, IClientNetworkChannel
     {
         public string ChannelName { get; }
-        readonly Dictionary<Type, Action<byte[]>> handlers = new();
+        readonly Dictionary<Type, Action<byte[], IServerPlayer>> handlers = new();
         public readonly HashSet<Type> Types = new();
         readonly Action<Channel, Type, byte[], IServerPlayer[]> send;
 
@@ -26,7 +27,13 @@ namespace Vintagestory.StandIn
 
         public IClientNetworkChannel SetMessageHandler<T>(NetworkServerMessageHandler<T> handler)
         {
-            handlers[typeof(T)] = data => handler(SerializerUtil.Deserialize<T>(data));
+            handlers[typeof(T)] = (data, _) => handler(SerializerUtil.Deserialize<T>(data));
+            return this;
+        }
+
+        public IServerNetworkChannel SetMessageHandler<T>(NetworkClientMessageHandler<T> handler)
+        {
+            handlers[typeof(T)] = (data, from) => handler(from, SerializerUtil.Deserialize<T>(data));
             return this;
         }
 
@@ -38,7 +45,7 @@ namespace Vintagestory.StandIn
 
         public void SendPacket<T>(T message) => SendPacket(message, Array.Empty<IServerPlayer>());
 
-        public void Deliver(Type t, byte[] data) { if (handlers.TryGetValue(t, out var h)) h(data); }
+        public void Deliver(Type t, byte[] data, IServerPlayer from = null) { if (handlers.TryGetValue(t, out var h)) h(data, from); }
     }
 
     public class NetworkBase

@@ -289,7 +289,7 @@ namespace Vintagestory.StandIn
                     if (p.To.Length > 0 && !p.To.Any(t => t.PlayerUID == LocalPlayer?.Server.PlayerUID)) continue;
                     Client.Net.Channels.GetValueOrDefault(p.Channel)?.Deliver(p.Type, p.Data);
                 }
-                else Server.Net.Channels.GetValueOrDefault(p.Channel)?.Deliver(p.Type, p.Data);
+                else Server.Net.Channels.GetValueOrDefault(p.Channel)?.Deliver(p.Type, p.Data, LocalPlayer?.Server);
             }
         }
 
