@@ -87,8 +87,7 @@ namespace LHArmory
             if (bh == null) return;
             // Any poison effect with ticks left blocks a new one, at the hit and again when the
             // delayed poison lands, so hits never stack poison.
-            foreach (DamageOverTimeEffect eff in bh.ActiveDoTEffects)
-                if (eff.EffectType == EnumDamageOverTimeEffectType.Poison && eff.TicksLeft > 0) return; // не двоим яд
+            if (Poisoned(bh)) return; // не двоим яд
             long id = target.EntityId;
             world.Api.Event.RegisterCallback(delegate(float _)
             {
@@ -96,8 +95,7 @@ namespace LHArmory
                 // captured reference.
                 Entity live = world.GetEntityById(id) ?? target;
                 if (!live.Alive || !(live.GetBehavior<EntityBehaviorHealth>() is EntityBehaviorHealth b)) return;
-                foreach (DamageOverTimeEffect eff in b.ActiveDoTEffects)
-                    if (eff.EffectType == EnumDamageOverTimeEffectType.Poison && eff.TicksLeft > 0) return;
+                if (Poisoned(b)) return;
                 // About one tick per 1.5 s, at least one, e.g. 12 s gives 8 ticks.
                 int ticks = System.Math.Max(1, (int)System.Math.Round(pSeconds / 1.5f));
                 b.ApplyDoTEffect(EnumDamageSource.Internal, EnumDamageType.Poison, 0, pDamage, System.TimeSpan.FromSeconds(pSeconds), ticks, EnumDamageOverTimeEffectType.Poison);
@@ -105,6 +103,13 @@ namespace LHArmory
                 // Only player targets receive a message.
                 sp?.SendIngameError("lhpoison", Lang.GetL(sp.LanguageCode, "lhinsignia:arrow-poison-msg"));
             }, (int)(pDelay * 1000f));
+        }
+
+        static bool Poisoned(EntityBehaviorHealth h)
+        {
+            foreach (DamageOverTimeEffect eff in h.ActiveDoTEffects)
+                if (eff.EffectType == EnumDamageOverTimeEffectType.Poison && eff.TicksLeft > 0) return true;
+            return false;
         }
 
 
