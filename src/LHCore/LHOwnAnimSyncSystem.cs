@@ -3,7 +3,8 @@
  * modules register theirs at start through Register. A client tick compares the own player's
  * running animations of those families with what it last sent and sends each start and stop to
  * the server, which plays them on that player's entity, so the game's entity sync shows them to
- * everyone else. Codes of other families stay on the client.
+ * everyone else. Codes of other families stay on the client, and so do the held item's hit and
+ * use animations, which the game plays from the held item on both sides already.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -65,12 +66,15 @@ namespace LHCore
 
         void ClientTick()
         {
-            Dictionary<string, AnimationMetaData> active = capi.World?.Player?.Entity?.AnimManager?.ActiveAnimationsByAnimCode;
+            EntityPlayer epl = capi.World?.Player?.Entity;
+            Dictionary<string, AnimationMetaData> active = epl?.AnimManager?.ActiveAnimationsByAnimCode;
             if (active == null) return;
+            PlayerAnimationManager pam = epl.TpAnimManager;
             IClientNetworkChannel ch = capi.Network.GetChannel(Channel);
             foreach (AnimationMetaData m in active.Values.ToArray())
             {
-                if (!Synced(m.Code) || (sent.TryGetValue(m.Code, out var was) && was == m)) continue;
+                if (!Synced(m.Code) || m.Code == pam?.lastRunningHeldHitAnimation || m.Code == pam?.lastRunningHeldUseAnimation) continue;
+                if (sent.TryGetValue(m.Code, out var was) && was == m) continue;
                 sent[m.Code] = m;
                 ch.SendPacket(new OwnAnimMsg { Code = m.Code, Animation = m.Animation, BlendMode = m.BlendMode, EaseInSpeed = m.EaseInSpeed, EaseOutSpeed = m.EaseOutSpeed, ElementWeight = m.ElementWeight, ElementBlendMode = m.ElementBlendMode });
             }

@@ -75,6 +75,7 @@ namespace LHInsignia.Tests
             g.Give(p, "lhinsignia:shield");
             g.Tick(300);
             Assert.False(Anim(p.Client.Entity, "lhtowershield-raise-left"));
+            Assert.False(Anim(p.Server.Entity, "lhtowershield-raise-left"));
             Assert.True(Anim(p.Client.Entity, "raiseshield-right"));
         }
 

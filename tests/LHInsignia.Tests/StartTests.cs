@@ -74,6 +74,20 @@ namespace LHInsignia.Tests
             g.RightUp(ann);
             g.Tick(100);
             Assert.True(se.AnimManager.IsAnimationActive("lhguisarme-yank"));
+            g.Give(ann, "lhinsignia:guardspear", 2);
+            g.SwitchSlot(ann, 2);
+            string[] Thrusts() => se.AnimManager.ActiveAnimationsByAnimCode.Keys.Where(c => c.StartsWith("lhspear-thrust")).ToArray();
+            for (int i = 0; i < 6; i++)
+            {
+                g.LeftClick(ann);
+                g.Tick(150);
+                string[] swing = Thrusts();
+                Assert.Single(swing);
+                g.LeftClick(ann);
+                g.Tick(100);
+                Assert.Equal(swing, Thrusts());
+                g.Tick(750);
+            }
             g.SwitchSlot(ann, 1);
             g.SetControl(ann, EnumEntityAction.LeftMouseDown, true);
             g.Tick(600);
