@@ -230,10 +230,11 @@ public class EntityBehaviorLHWeaponFx : EntityBehavior
 
     /// <summary>
     /// Both the target and the pinning entity get the same -1 walkspeed modifier under one code, so
-    /// EndPin can remove it from both.
+    /// EndPin can remove it from both. A running pin ends first, so an old holder is freed.
     /// </summary>
     private void StartPin(EntityPlayer target, Entity by, float seconds)
     {
+        EndPin(notify: false);
         pinnedBy = by;
         pinUntil = entity.World.ElapsedMilliseconds + (long)(seconds * 1000f);
         target.Stats.Set("walkspeed", "lhpinned", -1f, false);

@@ -240,6 +240,16 @@ namespace LHInsignia.Tests
                 Assert.False(Pinned(Be) || Pinned(Ae));
                 Assert.Contains("lhpinfree", g.ErrorCodes(B));
             }
+            Duel("lhinsignia:guisarme");
+            g.Give(B, "lhinsignia:shield", 10);
+            var C = g.Join("cid", 2, 0, 2, local: false);
+            g.Give(C, "lhinsignia:guisarme");
+            Roll(0.4);
+            Strike();
+            g.Tick(600);
+            g.ServerAttack(C, Be.EntityId);               // a second holder takes the pin over
+            Assert.True(Pinned(Be) && Pinned(C.Server.Entity));
+            Assert.False(Pinned(Ae));
         }
 
         [Fact]
