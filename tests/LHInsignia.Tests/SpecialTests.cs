@@ -307,6 +307,11 @@ namespace LHInsignia.Tests
             Assert.Empty(near);
             Assert.False(NoBleed(tip));
             Assert.True(NoBleed(mid));
+            G.Tick(7000);
+            Press(p, 100);
+            G.SwitchSlot(p, 1);                          // the axe leaves the hand during the wind-up
+            G.Tick(600);
+            Assert.Equal(2, tip.Count + mid.Count + near.Count);
         }
 
         // 21 warhammer
