@@ -350,9 +350,9 @@ public class ItemLHWeapon : Item
     public override void OnAttackingWith(IWorldAccessor world, Entity byEntity, Entity attackedEntity, ItemSlot itemslot)
     {
         bool hit = attackedEntity != null && attackedEntity.Alive;
-        // The stamp is written whenever a wielder is known, even when attackedEntity is null or
-        // dead.
-        if (byEntity != null) ((TreeAttribute)byEntity.Attributes).SetLong(HitKey, world.ElapsedMilliseconds);
+        // The stamp is written only for a living target, so a swing into air or at a body is
+        // judged a miss.
+        if (byEntity != null && hit) ((TreeAttribute)byEntity.Attributes).SetLong(HitKey, world.ElapsedMilliseconds);
         // also runs on a swing into air: everything below is gated on a valid hit
         base.OnAttackingWith(world, byEntity, attackedEntity, itemslot);
         // DurabilityPerHit wear on top of the vanilla payment, which lands first.

@@ -61,6 +61,13 @@ namespace LHInsignia.Tests
             Assert.Equal(t0 + 1800, At(se, Ready));
             g.Tick(850);
             Assert.False(Has(se, Walk, "lhmiss"));
+            g.Kill(bob.Server.Entity);
+            g.Select(p, bob.Server.Entity);               // a swing at a body is a miss as well
+            g.Tick(1000);
+            g.Client.IngameErrors.Clear();
+            g.LeftClick(p);
+            g.Tick(510);
+            Assert.Contains("lhmiss", g.ClientErrorCodes);
         }
 
         [Fact]
