@@ -267,7 +267,8 @@ namespace LHArmory
                     Source = EnumDamageSource.Entity, SourceEntity = p, CauseEntity = p,
                     Type = EnumDamageType.BluntAttack,
                     KnockbackStrength = b.RiderKnockback,
-                    SourcePos = rider.ServerPos.XYZ.Add(dx, 0, dz)
+                    // The source sits a block back toward the spear, so the rider is thrown away.
+                    SourcePos = rider.ServerPos.XYZ.Add(-dx, 0, -dz)
                 };
                 rider.ReceiveDamage(up, b.RiderDamage);
                 if ((rider as EntityPlayer)?.Player is IServerPlayer riderSp)

@@ -246,6 +246,7 @@ namespace LHInsignia.Tests
             Assert.Null(bob.Server.Entity.MountedOn);
             Assert.Equal(20 - 6, g.Health(bob.Server.Entity));
             Assert.Contains("lhbracehit", g.ErrorCodes(bob));
+            Assert.True(bob.Server.Entity.Pos.Motion.Z > 0, "knocked back away from the spear");
             Assert.Contains("lhunhorsed", g.ErrorCodes(bob)); // the mount died under its rider
             Assert.False(LHBoarSpearSystem.IsBraced(ann.Server.Entity));
         }
