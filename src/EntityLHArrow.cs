@@ -222,8 +222,9 @@ namespace LHArmory
 
             LHWeaponKnockout.TryKnockOut(this, target, p.KnockoutChance, p.KnockoutMin, p.KnockoutMax);
 
-            // Knockback multiplier on the knockback direction (vertical capped at 2x).
-            if (Math.Abs(p.Knockback - 1f) > 0.01f) {
+            // A Knockback above 1 multiplies the knockback direction (vertical capped at 2x); a
+            // lower one has already damped the damage source.
+            if (p.Knockback > 1.01f) {
                 SyncedTreeAttribute attrs = target.WatchedAttributes;
                 attrs.SetDouble("kbdirX", attrs.GetDouble("kbdirX", 0) * p.Knockback);
                 attrs.SetDouble("kbdirY", attrs.GetDouble("kbdirY", 0) * Math.Min(p.Knockback, 2f));

@@ -220,8 +220,8 @@ namespace LHArmory
                 var pr = PropsOf(e);
                 if (pr == null)
                 {
-                    // no parry item in hand — drop the window
-                    if (till > 0) e.Attributes.SetLong(UntilKey, 0);
+                    // no parry item in hand — drop the window and its indicator
+                    if (till > 0) { e.Attributes.SetLong(UntilKey, 0); e.WatchedAttributes.SetFloat(FxKey, 0f); }
                     continue;
                 }
                 // A press during a live stance changes nothing.
