@@ -77,7 +77,7 @@ public class EntityBehaviorLHWeaponFx : EntityBehavior
     /// Players are read from the active hotbar slot, other agents from the right hand, and any
     /// other entity passes a null collectible to LHWeaponProps.Of.
     /// </summary>
-    private static LHWeaponProps PropsOf(Entity attacker) => LHWeaponProps.Of((attacker as EntityPlayer != null ? (attacker as EntityPlayer).Player?.InventoryManager?.ActiveHotbarSlot : attacker is EntityAgent ag ? ag.RightHandItemSlot : null)?.Itemstack?.Collectible);
+    private static LHWeaponProps PropsOf(Entity attacker) => LHWeaponProps.Of((attacker is EntityPlayer ep ? ep.Player?.InventoryManager?.ActiveHotbarSlot : attacker is EntityAgent ag ? ag.RightHandItemSlot : null)?.Itemstack?.Collectible);
 
     /// <summary>
     /// Estimates how high above the target's feet a melee swing lands. It projects the target's
@@ -160,9 +160,9 @@ public class EntityBehaviorLHWeaponFx : EntityBehavior
         {
             damage = ArrowStop(damage, src);
         }
-        catch (Exception ex2)
+        catch (Exception ex)
         {
-            entity.Api.Logger.Warning("[lhinsignia] arrow vs armor: {0}", ex2.Message);
+            entity.Api.Logger.Warning("[lhinsignia] arrow vs armor: {0}", ex.Message);
         }
         return damage;
     }
@@ -187,7 +187,7 @@ public class EntityBehaviorLHWeaponFx : EntityBehavior
     /// </summary>
     private float ArrowStop(float damage, DamageSource src)
     {
-        if (damage <= 0f || src == null || entity is not EntityPlayer pl || src.Source == EnumDamageSource.Internal || IsAttack(src.Type) == false)
+        if (damage <= 0f || src == null || entity is not EntityPlayer pl || src.Source == EnumDamageSource.Internal || !IsAttack(src.Type))
         {
             return damage;
         }
@@ -237,8 +237,8 @@ public class EntityBehaviorLHWeaponFx : EntityBehavior
         EndPin(notify: false);
         pinnedBy = by;
         pinUntil = entity.World.ElapsedMilliseconds + (long)(seconds * 1000f);
-        target.Stats.Set("walkspeed", "lhpinned", -1f, false);
-        (by as EntityAgent)?.Stats.Set("walkspeed", "lhpinned", -1f, false);
+        target.Stats.Set("walkspeed", PinStat, -1f, false);
+        (by as EntityAgent)?.Stats.Set("walkspeed", PinStat, -1f, false);
         if (target.Player is IServerPlayer pt)
         {
             pt.SendIngameError("lhpinned", Lang.GetL(pt.LanguageCode, "lhinsignia:weapon-shieldpin-msg"));
@@ -286,10 +286,10 @@ public class EntityBehaviorLHWeaponFx : EntityBehavior
         {
             return;
         }
-        (pinnedBy as EntityAgent)?.Stats.Remove("walkspeed", "lhpinned");
+        (pinnedBy as EntityAgent)?.Stats.Remove("walkspeed", PinStat);
         pinnedBy = null;
         pinUntil = 0L;
-        (entity as EntityAgent)?.Stats.Remove("walkspeed", "lhpinned");
+        (entity as EntityAgent)?.Stats.Remove("walkspeed", PinStat);
         if (notify && (entity as EntityPlayer)?.Player is IServerPlayer p)
         {
             p.SendIngameError("lhpinfree", Lang.GetL(p.LanguageCode, "lhinsignia:weapon-shieldpin-free"));
@@ -319,28 +319,17 @@ public class EntityBehaviorLHWeaponFx : EntityBehavior
                 ];
                 foreach (ItemSlot s in slots)
                 {
-                    bool? num = s?.Itemstack?.ItemAttributes?["shield"].Exists;
-                    if (num.GetValueOrDefault())
+                    if (s?.Itemstack?.ItemAttributes?["shield"].Exists == true)
                     {
                         shieldUp = true;
                     }
                 }
                 EntityAgent heldBy = pinnedBy as EntityAgent;
-                LHWeaponProps clinchP = ((heldBy != null) ? PropsOf(heldBy) : null);
-                bool disarm;
-                if (heldBy != null)
-                {
-                    EntityControls serverControls = heldBy.ServerControls;
-                    disarm = ((serverControls != null) ? new bool?(serverControls.Sneak) : null).GetValueOrDefault();
-                }
-                else
-                {
-                    // A holder that is not an agent has no controls, so it is treated as sneaking,
-                    // which ends the pin.
-                    disarm = true;
-                }
-                bool clinchSteady = disarm;
-                ok = (shieldUp && clinchP != null && clinchP.ShieldDisarm > 0f && !clinchSteady && pinnedBy.Pos.SquareDistanceTo(pl.Pos) <= 36f);
+                LHWeaponProps clinchP = heldBy != null ? PropsOf(heldBy) : null;
+                // A holder that is not an agent has no controls, so it is treated as sneaking,
+                // which ends the pin.
+                bool holderSneaks = heldBy == null || heldBy.ServerControls?.Sneak == true;
+                ok = shieldUp && clinchP != null && clinchP.ShieldDisarm > 0f && !holderSneaks && pinnedBy.Pos.SquareDistanceTo(pl.Pos) <= 36f;
             }
             if (!ok)
             {
@@ -376,8 +365,7 @@ public class EntityBehaviorLHWeaponFx : EntityBehavior
         {
             if (s != null)
             {
-                bool? num = s.Itemstack?.ItemAttributes?["shield"].Exists;
-                if (num.GetValueOrDefault())
+                if (s.Itemstack?.ItemAttributes?["shield"].Exists == true)
                 {
                     shieldSlot = s;
                     break;
@@ -438,7 +426,7 @@ public class EntityBehaviorLHWeaponFx : EntityBehavior
         {
             // Only attack damage from a real entity against a player passes; zero or negative
             // damage is returned untouched.
-            if (src?.SourceEntity == null || entity is not EntityPlayer pl || IsAttack(src.Type) == false || src.Source == EnumDamageSource.Internal || damage <= 0f)
+            if (src?.SourceEntity == null || entity is not EntityPlayer pl || !IsAttack(src.Type) || src.Source == EnumDamageSource.Internal || damage <= 0f)
             {
                 return damage;
             }
@@ -451,8 +439,7 @@ public class EntityBehaviorLHWeaponFx : EntityBehavior
             // counts as one when its properties carry isProjectile.
             if (projectile == cause)
             {
-                bool? num = projectile.Properties?.Attributes?["isProjectile"].AsBool();
-                isArrow = num.GetValueOrDefault();
+                isArrow = projectile.Properties?.Attributes?["isProjectile"].AsBool() == true;
             }
             else
             {
@@ -466,8 +453,7 @@ public class EntityBehaviorLHWeaponFx : EntityBehavior
             bool shielded = false;
             foreach (ItemSlot sc in slots)
             {
-                bool? num = sc?.Itemstack?.ItemAttributes?["shield"].Exists;
-                if (num.GetValueOrDefault())
+                if (sc?.Itemstack?.ItemAttributes?["shield"].Exists == true)
                 {
                     shielded = true;
                 }
@@ -479,7 +465,7 @@ public class EntityBehaviorLHWeaponFx : EntityBehavior
             // A running hook disables every shield for this hit, though pinning, the hit-position
             // rewrite and arrow stopping below still run.
             bool blocked = pl.Attributes.GetLong(HookKey) > now;
-            LHWeaponProps sP = (isArrow ? LHWeaponProps.Of((projectile as EntityProjectileBase)?.ProjectileStack?.Collectible) : PropsOf(cause));
+            LHWeaponProps sP = isArrow ? LHWeaponProps.Of((projectile as EntityProjectileBase)?.ProjectileStack?.Collectible) : PropsOf(cause);
             // A melee weapon with ShieldDisarm rolls to pin the player. No new pin starts while
             // the same attacker's pin is still running or the shield is hooked.
             if (!isArrow && sP != null && sP.ShieldDisarm > 0f && (pinnedBy != cause || now >= pinUntil) && !blocked && world.Rand.NextDouble() < sP.ShieldDisarm)
@@ -511,12 +497,12 @@ public class EntityBehaviorLHWeaponFx : EntityBehavior
             else
             {
                 // Melee direction runs from attacker eye to defender eye; it counts as overhead
-                // when its elevation angle exceeds 1.1345 radians.
+                // when its elevation angle exceeds 65 degrees.
                 double atkEye = (cause as EntityAgent)?.LocalEyePos.Y ?? 0.0;
                 fx = cause.Pos.X - pl.Pos.X;
                 fy = cause.Pos.Y + atkEye - (pl.Pos.Y + pl.LocalEyePos.Y);
                 fz = cause.Pos.Z - pl.Pos.Z;
-                ceiling = Math.Abs(Math.Atan2(fy, Math.Sqrt(fx * fx + fz * fz))) > 1.1344640254974365;
+                ceiling = Math.Abs(Math.Atan2(fy, Math.Sqrt(fx * fx + fz * fz))) > 65f * GameMath.DEG2RAD;
             }
             double blockYaw = Math.Atan2(fx, fz);
             double blockPitch = Math.Atan2(fy, Math.Sqrt(fx * fx + fz * fz));
@@ -530,7 +516,7 @@ public class EntityBehaviorLHWeaponFx : EntityBehavior
             {
                 ItemSlot slot = slots[i];
                 JsonObject shield = slot?.Itemstack?.ItemAttributes?["shield"];
-                if (shield == null || shield.Exists == false || blocked)
+                if (shield == null || !shield.Exists || blocked)
                 {
                     continue;
                 }
@@ -538,7 +524,7 @@ public class EntityBehaviorLHWeaponFx : EntityBehavior
                 JsonObject cfg = slot.Itemstack.ItemAttributes["lhshield"];
                 // Sector is configured in degrees, default 60, which is about 1.047 radians either
                 // side of facing.
-                double sector = (cfg["sector"].AsFloat(60f)) * 0.017453292f;
+                double sector = cfg["sector"].AsFloat(60f) * GameMath.DEG2RAD;
                 double minHitY = cfg["minHitY"].AsFloat(-10f) * LHArmorPatches.HeightScale(pl);
                 float chance;
                 float pierce;
@@ -554,11 +540,11 @@ public class EntityBehaviorLHWeaponFx : EntityBehavior
                     chance = shield["protectionChance"][mode].AsFloat();
                     pierce = shield["damageAbsorption"].AsFloat(2f);
                 }
-                // Overhead attacks are covered when π minus the player's pitch is within 0.5236
-                // radians of the attack pitch. Other attacks are covered when the attack's yaw
+                // Overhead attacks are covered when π minus the player's pitch is within 30
+                // degrees of the attack pitch. Other attacks are covered when the attack's yaw
                 // lies within the sector of the player's yaw.
                 bool cover = ceiling
-                    ? Math.Abs(GameMath.AngleRadDistance((float)Math.PI - pl.Pos.Pitch, (float)blockPitch)) < 0.5235988f
+                    ? Math.Abs(GameMath.AngleRadDistance((float)Math.PI - pl.Pos.Pitch, (float)blockPitch)) < 30f * GameMath.DEG2RAD
                     : Math.Abs(GameMath.AngleRadDistance(pl.Pos.Yaw, (float)blockYaw)) < sector;
                 if (!cover || hitY < minHitY)
                 {
@@ -580,7 +566,7 @@ public class EntityBehaviorLHWeaponFx : EntityBehavior
                 {
                     damage = 0f;
                 }
-                sp?.SendMessage(GlobalConstants.DamageLogChatGroup, Lang.GetL(sp.LanguageCode, "absorbed-damageamount-of-total-damageamount-blocked-by-shield-in-mode", Math.Round((double)(was - damage), 2), Math.Round((double)was, 2), mode), EnumChatType.Notification);
+                sp?.SendMessage(GlobalConstants.DamageLogChatGroup, Lang.GetL(sp.LanguageCode, "absorbed-damageamount-of-total-damageamount-blocked-by-shield-in-mode", Math.Round(was - damage, 2), Math.Round(was, 2), mode), EnumChatType.Notification);
                 // The damage log, sound and wear below apply to every covering shield, absorbed or
                 // not; the heavy sound is chosen when pre-block damage exceeds 6.
                 string sound = "blockSound" + (was > 6f ? "Heavy" : "Light");
@@ -597,7 +583,7 @@ public class EntityBehaviorLHWeaponFx : EntityBehavior
                 int wear = 1 + (absorbed && sP != null ? (int)Math.Round(sP.ShieldWear) : 0);
                 if (sP != null && sP.ShieldBreak > 0f)
                 {
-                    wear += (int)Math.Ceiling((double)(slot.Itemstack.Collectible.GetMaxDurability(slot.Itemstack) * sP.ShieldBreak));
+                    wear += (int)Math.Ceiling(slot.Itemstack.Collectible.GetMaxDurability(slot.Itemstack) * sP.ShieldBreak);
                 }
                 // The hook timestamp only affects later hits, since blocked was read before the
                 // loop; the second shield is still tried in this call.
@@ -619,10 +605,8 @@ public class EntityBehaviorLHWeaponFx : EntityBehavior
             // source object.
             movedSource = src;
             movedHitPos = src.HitPosition;
-            {
-                double ya = pl.Pos.Yaw + Math.PI;
-                src.HitPosition = new Vec3d(Math.Sin(ya), 0.0, Math.Cos(ya));
-            }
+            double ya = pl.Pos.Yaw + Math.PI;
+            src.HitPosition = new Vec3d(Math.Sin(ya), 0.0, Math.Cos(ya));
             if (isArrow)
             {
                 // Arrows that reach a shielded player are stopped dead whether or not a shield
@@ -664,7 +648,7 @@ public class EntityBehaviorLHWeaponFx : EntityBehavior
             return null;
         }
         string[] parts = piece.Itemstack.Collectible.Code.Path.Split('-');
-        return parts.Length < 3 || !(parts[0] == "armor") ? null : parts[2];
+        return parts.Length < 3 || parts[0] != "armor" ? null : parts[2];
     }
     /// <summary>
     /// No allow list, a non-player, no armor or broken armor all let bleeding through. Otherwise
@@ -682,7 +666,7 @@ public class EntityBehaviorLHWeaponFx : EntityBehavior
         {
             return true;
         }
-        ItemSlot piece = inv[LHArmorPatches.ZoneSlot(target, MeleeHitHeight(this.entity, target))];
+        ItemSlot piece = inv[LHArmorPatches.ZoneSlot(target, MeleeHitHeight(entity, target))];
         if (piece?.Itemstack == null)
         {
             return true;
@@ -732,9 +716,9 @@ public class EntityBehaviorLHWeaponFx : EntityBehavior
                 {
                     dagger.PoisonOnHit(entity.World, self, targetEntity, rhs);
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    entity.Api.Logger.Warning("[lhinsignia] dagger poison: {0}", ex2.Message);
+                    entity.Api.Logger.Warning("[lhinsignia] dagger poison: {0}", ex.Message);
                 }
             }
         }
@@ -748,18 +732,18 @@ public class EntityBehaviorLHWeaponFx : EntityBehavior
         if (Math.Abs(p.Knockback - 1f) > 0.01f)
         {
             SyncedTreeAttribute w = targetEntity.WatchedAttributes;
-            w.SetDouble("kbdirX", w.GetDouble("kbdirX") * (double)p.Knockback);
-            w.SetDouble("kbdirY", w.GetDouble("kbdirY") * (double)Math.Min(p.Knockback, 2f));
-            w.SetDouble("kbdirZ", w.GetDouble("kbdirZ") * (double)p.Knockback);
+            w.SetDouble("kbdirX", w.GetDouble("kbdirX") * p.Knockback);
+            w.SetDouble("kbdirY", w.GetDouble("kbdirY") * Math.Min(p.Knockback, 2f));
+            w.SetDouble("kbdirZ", w.GetDouble("kbdirZ") * p.Knockback);
         }
-        // With KnockoutHeadOnly, only swings landing in zone slot 12 can knock out.
-        if (p.KnockoutChance > 0f && (!p.KnockoutHeadOnly || LHArmorPatches.ZoneSlot(targetEntity, MeleeHitHeight(entity, targetEntity)) == 12))
+        // With KnockoutHeadOnly, only swings landing in the head zone can knock out.
+        if (p.KnockoutChance > 0f && (!p.KnockoutHeadOnly || LHArmorPatches.ZoneSlot(targetEntity, MeleeHitHeight(entity, targetEntity)) == (int)EnumCharacterDressType.ArmorHead))
         {
             LHWeaponKnockout.TryKnockOut(entity, targetEntity, p.KnockoutChance, p.KnockoutMin, p.KnockoutMax);
         }
         // A piercing-attack LHPierceSource uses the thrust allow list, falling back to BleedArmor
         // when that is null.
-        string[] allow = ((source as LHPierceSource != null && source.Type == EnumDamageType.PiercingAttack) ? p.BleedArmorThrust : null) ?? p.BleedArmor;
+        string[] allow = (source is LHPierceSource && source.Type == EnumDamageType.PiercingAttack ? p.BleedArmorThrust : null) ?? p.BleedArmor;
         float chance = p.BleedChance;
         // A per-zone chance for the armor struck replaces the base BleedChance.
         if (p.BleedArmorChance.Count > 0)
@@ -772,10 +756,10 @@ public class EntityBehaviorLHWeaponFx : EntityBehavior
         }
         if (p.BleedDamage > 0f)
         {
-            bool num = source is LHPierceSource psrc && psrc.NoBleed;
+            bool noBleed = source is LHPierceSource psrc && psrc.NoBleed;
             // NoBleed pierce sources, dead or mechanical targets and blocking armor skip bleeding;
             // a chance of 1 or more skips the roll.
-            if (!num && targetEntity.Alive && !LHArrowProps.IsMechanical(targetEntity) && ArmorLetsBleed(targetEntity, allow) && (chance >= 1f || entity.World.Rand.NextDouble() < chance))
+            if (!noBleed && targetEntity.Alive && !LHArrowProps.IsMechanical(targetEntity) && ArmorLetsBleed(targetEntity, allow) && (chance >= 1f || entity.World.Rand.NextDouble() < chance))
             {
                 EntityBehaviorHealth bhp = targetEntity.GetBehavior<EntityBehaviorHealth>();
                 bool alreadyBleeding = false;
@@ -820,8 +804,8 @@ public class EntityBehaviorLHWeaponFx : EntityBehavior
                 mtps.SendIngameError("lhstun", Lang.GetL(mtps.LanguageCode, "lhinsignia:weapon-mountedstun-msg"));
             }
         }
-        // The head stun uses the same zone slot 12 test as the head-only knockout.
-        if (p.HeadStunSeconds > 0f && targetEntity.Stats != null && LHArmorPatches.ZoneSlot(targetEntity, MeleeHitHeight(entity, targetEntity)) == 12)
+        // The head stun uses the same head zone test as the head-only knockout.
+        if (p.HeadStunSeconds > 0f && targetEntity.Stats != null && LHArmorPatches.ZoneSlot(targetEntity, MeleeHitHeight(entity, targetEntity)) == (int)EnumCharacterDressType.ArmorHead)
         {
             LHCore.LHStats.SetFor(entity.Api, targetEntity, "walkspeed", "lhheadstun", p.HeadStunWalk, p.HeadStunSeconds);
             if (targetEntity is EntityPlayer hsp && hsp.Player is IServerPlayer hsps)
@@ -837,17 +821,16 @@ public class EntityBehaviorLHWeaponFx : EntityBehavior
         {
             return;
         }
-        Entity selfE = entity;
         // The stuck penalty falls on the attacker: a synced flag and a -0.6 walkspeed modifier,
         // both cleared by a callback after StuckSeconds.
-        if (selfE is EntityAgent self2 && entity.World.Rand.NextDouble() < p.StuckChance)
+        if (entity is EntityAgent wielder && entity.World.Rand.NextDouble() < p.StuckChance)
         {
-            self2.WatchedAttributes.SetBool("lhweaponStuck", true);
-            self2.Stats.Set("walkspeed", "lhstuck", -0.6f, false);
+            wielder.WatchedAttributes.SetBool(StuckKey, true);
+            wielder.Stats.Set("walkspeed", "lhstuck", -0.6f, false);
             entity.Api.Event.RegisterCallback(delegate
             {
-                self2.WatchedAttributes.SetBool("lhweaponStuck", false);
-                self2.Stats.Remove("walkspeed", "lhstuck");
+                wielder.WatchedAttributes.SetBool(StuckKey, false);
+                wielder.Stats.Remove("walkspeed", "lhstuck");
             }, (int)(p.StuckSeconds * 1000f));
             if (entity is EntityPlayer sp2 && sp2.Player is IServerPlayer sps2)
             {

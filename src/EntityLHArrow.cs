@@ -174,7 +174,7 @@ namespace LHArmory
             var health = target.GetBehavior<EntityBehaviorHealth>();
             // This is the hit entity's own player when the target is a player; the bleed and
             // poison-hit messages go to them.
-            var attackingPlayer = (target as EntityPlayer)?.Player as IServerPlayer;
+            var targetPlayer = (target as EntityPlayer)?.Player as IServerPlayer;
             bool mechanical = LHArrowProps.IsMechanical(target);
 
             // Removing the drop chance means the arrow is not recovered after a body hit; an
@@ -196,11 +196,11 @@ namespace LHArmory
                 int ticks = Math.Max(1, (int)Math.Round(p.BleedSeconds));
                 health.ApplyDoTEffect(EnumDamageSource.Internal, EnumDamageType.Injury, 0,
                     perSecond, TimeSpan.FromSeconds(p.BleedSeconds), ticks, EnumDamageOverTimeEffectType.Bleeding);
-                attackingPlayer?.SendIngameError("lhbleed", Lang.GetL(attackingPlayer.LanguageCode, "lhinsignia:arrow-bleed-msg"));
+                targetPlayer?.SendIngameError("lhbleed", Lang.GetL(targetPlayer.LanguageCode, "lhinsignia:arrow-bleed-msg"));
             }
             if (p.PoisonDamage > 0 && health != null && target.Alive && !mechanical && !ArmorStopped) {
                 // Delayed — the poison sets in after PoisonDelay seconds.
-                attackingPlayer?.SendIngameError("lhpoisonhit", Lang.GetL(attackingPlayer.LanguageCode, "lhinsignia:arrow-poison-hit-msg"));
+                targetPlayer?.SendIngameError("lhpoisonhit", Lang.GetL(targetPlayer.LanguageCode, "lhinsignia:arrow-poison-hit-msg"));
                 // Only the id and API are captured. When the timer fires, the entity is fetched
                 // again and the captured reference is used only if that lookup yields null.
                 long id = target.EntityId;
@@ -239,17 +239,16 @@ namespace LHArmory
         }
 
         /// <summary>
-        /// Character body-armour slot (index 13) holds an undamaged piece.
+        /// Character body-armour slot holds an undamaged piece.
         /// </summary>
         private static bool WearsBodyArmor(Entity target)
         {
-            var player = target as EntityPlayer;
-            if (player == null) return false;
+            if (target is not EntityPlayer player) return false;
             IInventory inv = player.Player?.InventoryManager?.GetOwnInventory("character");
-            // Returns false when the character inventory has no slot 13, so non-player and short
-            // inventories count as unarmoured.
-            if (inv == null || inv.Count <= 13) return false;
-            ItemSlot slot = inv[13];
+            // Returns false when the character inventory has no body-armour slot, so non-player
+            // and short inventories count as unarmoured.
+            if (inv == null || inv.Count <= (int)EnumCharacterDressType.ArmorBody) return false;
+            ItemSlot slot = inv[(int)EnumCharacterDressType.ArmorBody];
             if (slot == null || slot.Empty) return false;
             // A worn-out piece with no durability left does not count as armour.
             return slot.Itemstack.Collectible.GetRemainingDurability(slot.Itemstack) > 0;

@@ -80,7 +80,7 @@ public class ItemLHWeapon : Item
         if (LHCombat.CannotStrike(byEntity)) { handling = EnumHandHandling.Handled; return; }
         // The stuck flag is read from WatchedAttributes, unlike the timing stamps, which all live
         // in Attributes.
-        if (((TreeAttribute)byEntity.WatchedAttributes).GetBool("lhweaponStuck")) // still freeing a struck weapon
+        if (byEntity.WatchedAttributes.GetBool(EntityBehaviorLHWeaponFx.StuckKey)) // still freeing a struck weapon
         {
             handling = EnumHandHandling.Handled;
             (api as ICoreClientAPI)?.TriggerIngameError(this, "lhstuck", Lang.Get("lhinsignia:weapon-stuck-msg"));
@@ -106,11 +106,11 @@ public class ItemLHWeapon : Item
         {
             // ReadyKey is set the moment the press passes, before the vanilla attack runs.
             // Example: HitSeconds 0.5, Cooldown 1 and a press at 10000 give ReadyKey 11500.
-            if (LHCooldown.Blocked(api, this, ((TreeAttribute)byEntity.Attributes).GetLong(ReadyKey), now, maxWaitAll)) { handling = EnumHandHandling.Handled; return; }
+            if (LHCooldown.Blocked(api, this, byEntity.Attributes.GetLong(ReadyKey), now, maxWaitAll)) { handling = EnumHandHandling.Handled; return; }
             // swing length plus recharge, added to the click; the stamp is armed now so
             // a re-click is already refused
-            ((TreeAttribute)byEntity.Attributes).SetLong(ReadyKey, now + (long)((props.HitSeconds + props.Cooldown) * 1000f));
-            ((TreeAttribute)byEntity.Attributes).SetLong(StartKey, now);
+            byEntity.Attributes.SetLong(ReadyKey, now + (long)((props.HitSeconds + props.Cooldown) * 1000f));
+            byEntity.Attributes.SetLong(StartKey, now);
         }
         base.OnHeldAttackStart(slot, byEntity, blockSel, entitySel, ref handling);
         LHWeapon.StartHitIfIdle(this, slot, byEntity);
@@ -118,7 +118,7 @@ public class ItemLHWeapon : Item
         // reach the swing cycle.
         if (swinging || props == null) return;
         // re-stamp to the press (after the vanilla path) and fire the on-swing cycle
-        ((TreeAttribute)byEntity.Attributes).SetLong(StartKey, now);
+        byEntity.Attributes.SetLong(StartKey, now);
         OnSwingBegun(byEntity, now);
     }
 
@@ -139,8 +139,8 @@ public class ItemLHWeapon : Item
         if (LHCombat.CannotStrike(byEntity)) return;
         long now = api.World.ElapsedMilliseconds;
         // The pull's recharge is kept under its own key, so it neither reads nor moves ReadyKey.
-        if (((TreeAttribute)byEntity.Attributes).GetLong(PullKey) > now) return; // on its own recharge: the swing sequence is untouched
-        ((TreeAttribute)byEntity.Attributes).SetLong(PullKey, now + (long)(props.DisarmCooldown * 1000f));
+        if (byEntity.Attributes.GetLong(PullKey) > now) return; // on its own recharge: the swing sequence is untouched
+        byEntity.Attributes.SetLong(PullKey, now + (long)(props.DisarmCooldown * 1000f));
         // The client only plays the animation; deciding who was hooked happens on the server
         // alone.
         if (api.Side == EnumAppSide.Client) LHWeapon.StartExtra(byEntity, props.PullAnim);
@@ -175,14 +175,14 @@ public class ItemLHWeapon : Item
         if (api.Side == EnumAppSide.Server && props.LockMove > 0f && props.HitSeconds > 0f)
         {
             LHWeaponProps lp = props;
-            ((TreeAttribute)byEntity.Attributes).SetLong(LockKey, now + (long)(lp.HitSeconds * lp.LockMove * 1000f));
+            byEntity.Attributes.SetLong(LockKey, now + (long)(lp.HitSeconds * lp.LockMove * 1000f));
             byEntity.Stats.Set("walkspeed", "lhlock", -1f, false);
             api.Event.RegisterCallback(_ =>
             {
                 if (byEntity == null) return;
                 // The 50 ms slack absorbs callback jitter; if a later swing pushed LockKey further
                 // out, this callback leaves the lock for that swing's own callback to remove.
-                if (api.World.ElapsedMilliseconds + 50 < ((TreeAttribute)byEntity.Attributes).GetLong(LockKey)) return;
+                if (api.World.ElapsedMilliseconds + 50 < byEntity.Attributes.GetLong(LockKey)) return;
                 byEntity.Stats?.Remove("walkspeed", "lhlock");
             }, (int)(props.HitSeconds * props.LockMove * 1000f));
         }
@@ -208,7 +208,7 @@ public class ItemLHWeapon : Item
             // Example: RecoverDelay 0.3 and RecoverSeconds 1 set the end to now + 1300; the
             // slowdown applies at +300 and its removal is checked at +1300.
             long end = now + (long)((lp.RecoverDelay + lp.RecoverSeconds) * 1000f);
-            ((TreeAttribute)byEntity.Attributes).SetLong(RecoverKey, end);
+            byEntity.Attributes.SetLong(RecoverKey, end);
             api.Event.RegisterCallback(_ =>
             {
                 byEntity.Stats.Set("walkspeed", "lhrecover", lp.RecoverWalk, false);
@@ -216,7 +216,7 @@ public class ItemLHWeapon : Item
                 {
                     // A later swing moves RecoverKey further out, so this removal is skipped and
                     // the newer swing's callback lifts the slowdown instead.
-                    if (api.World.ElapsedMilliseconds + 50 >= ((TreeAttribute)byEntity.Attributes).GetLong(RecoverKey))
+                    if (api.World.ElapsedMilliseconds + 50 >= byEntity.Attributes.GetLong(RecoverKey))
                         byEntity.Stats.Remove("walkspeed", "lhrecover");
                 }, (int)(lp.RecoverSeconds * 1000f));
             }, (int)(lp.RecoverDelay * 1000f));
@@ -225,7 +225,7 @@ public class ItemLHWeapon : Item
         // roll.
         if (props.MissCooldown > 0f || props.SelfHitChance > 0f)
         {
-            ((TreeAttribute)byEntity.Attributes).SetLong(StrikeKey, now); // before the hit lands, so it reads as unset when it does
+            byEntity.Attributes.SetLong(StrikeKey, now); // before the hit lands, so it reads as unset when it does
             // the verdict comes after the swing; the server allows an extra 300 ms
             int verdict = (int)(props.HitSeconds * 1000f) + (api.Side == EnumAppSide.Server ? 300 : 0);
             api.Event.RegisterCallback(_ => AfterStrike(byEntity, now), Math.Max(100, verdict));
@@ -252,9 +252,9 @@ public class ItemLHWeapon : Item
             long now = capi.World.ElapsedMilliseconds;
             // A changed StartKey means a newer swing has begun, and that swing runs its own
             // window.
-            bool done = now > t1 || !byEntity.Alive || ((TreeAttribute)byEntity.Attributes).GetLong(StartKey) != strikeAt
-                || !(((byEntity as EntityPlayer)?.Player?.InventoryManager?.ActiveHotbarSlot?.Itemstack?.Collectible) == (object)this) // the swing ends early at a weapon switch
-                || ((TreeAttribute)byEntity.Attributes).GetLong(HitKey) >= strikeAt; // the strike landed
+            bool done = now > t1 || !byEntity.Alive || byEntity.Attributes.GetLong(StartKey) != strikeAt
+                || (byEntity as EntityPlayer)?.Player?.InventoryManager?.ActiveHotbarSlot?.Itemstack?.Collectible != this // the swing ends early at a weapon switch
+                || byEntity.Attributes.GetLong(HitKey) >= strikeAt; // the strike landed
             if (done) { capi.Event.UnregisterGameTickListener(id); return; }
             // Before the window opens the listener keeps ticking without sampling, so the first
             // sample lands at or just after t0.
@@ -327,14 +327,14 @@ public class ItemLHWeapon : Item
     void AfterStrike(EntityAgent byEntity, long strikeAt)
     {
         // a stale verdict (wielder gone, dead, or swung again since) does nothing
-        if (byEntity == null || !byEntity.Alive || ((TreeAttribute)byEntity.Attributes).GetLong(StrikeKey) != strikeAt) return;
+        if (byEntity == null || !byEntity.Alive || byEntity.Attributes.GetLong(StrikeKey) != strikeAt) return;
         // Any OnAttackingWith stamp at or after the swing start counts as this swing's hit.
-        bool hit = ((TreeAttribute)byEntity.Attributes).GetLong(HitKey) >= strikeAt;
+        bool hit = byEntity.Attributes.GetLong(HitKey) >= strikeAt;
         LHWeaponProps lp = props;
         if (!hit && lp.MissCooldown > 0f)
         {
             long now = api.World.ElapsedMilliseconds;
-            ((TreeAttribute)byEntity.Attributes).SetLong(ReadyKey, Math.Max(((TreeAttribute)byEntity.Attributes).GetLong(ReadyKey), now + (long)(lp.MissCooldown * 1000f)));
+            byEntity.Attributes.SetLong(ReadyKey, Math.Max(byEntity.Attributes.GetLong(ReadyKey), now + (long)(lp.MissCooldown * 1000f)));
             (api as ICoreClientAPI)?.TriggerIngameError(this, "lhmiss", Lang.Get("lhinsignia:weapon-miss-error"));
             if (api.Side == EnumAppSide.Server && lp.MissSeconds > 0f) LHCore.LHStats.SetFor(api, byEntity, "walkspeed", "lhmiss", lp.MissWalk, lp.MissSeconds);
         }
@@ -352,12 +352,12 @@ public class ItemLHWeapon : Item
         bool hit = attackedEntity != null && attackedEntity.Alive;
         // The stamp is written only for a living target, so a swing into air or at a body is
         // judged a miss.
-        if (byEntity != null && hit) ((TreeAttribute)byEntity.Attributes).SetLong(HitKey, world.ElapsedMilliseconds);
+        if (byEntity != null && hit) byEntity.Attributes.SetLong(HitKey, world.ElapsedMilliseconds);
         // also runs on a swing into air: everything below is gated on a valid hit
         base.OnAttackingWith(world, byEntity, attackedEntity, itemslot);
         // DurabilityPerHit wear on top of the vanilla payment, which lands first.
         // Server only (owns the item slot).
-        if ((props?.DurabilityPerHit ?? 1) > 1 & hit && world.Side == EnumAppSide.Server && itemslot?.Itemstack != null)
+        if ((props?.DurabilityPerHit ?? 1) > 1 && hit && world.Side == EnumAppSide.Server && itemslot?.Itemstack != null)
             DamageItem(world, byEntity, itemslot, props.DurabilityPerHit - 1);
         if ((props?.BreakChance ?? 0f) > 0f && props.BreakDurability > 0 && props.BreakArmor != null
             && hit && world.Side == EnumAppSide.Server && itemslot?.Itemstack != null && byEntity != null && attackedEntity != null)
@@ -394,11 +394,11 @@ public class ItemLHWeapon : Item
                 // Example: HitSeconds 0.6 and Cooldown 1 give a gap of 0.51 + 1 = 1510 ms; a
                 // second hit 1200 ms after the last deals 0, one 1600 ms after deals full damage.
                 long gap = (long)((props.HitSeconds * 0.85f + props.Cooldown) * 1000f);
-                long last = ((TreeAttribute)g.Attributes).GetLong(DamageKey);
+                long last = g.Attributes.GetLong(DamageKey);
                 // The nowMs >= last check lets a stamp that lies in the future pass instead of
                 // blocking damage.
                 if (last > 0L && nowMs - last < gap && nowMs >= last) return 0f;
-                ((TreeAttribute)g.Attributes).SetLong(DamageKey, nowMs);
+                g.Attributes.SetLong(DamageKey, nowMs);
             }
         }
         if (props != null && (props.MountedMul != 1f || props.FootMul != 1f))
@@ -434,20 +434,20 @@ public class ItemLHWeapon : Item
                     if (props.ComboMul > 1f)
                     {
                         long t = api.World.ElapsedMilliseconds;
-                        long last = ((TreeAttribute)attacker.Attributes).GetLong(ComboTimeKey);
+                        long last = attacker.Attributes.GetLong(ComboTimeKey);
                         // Example with ComboSeconds 2: a hit at 10000 stores the target and time;
                         // a hit on the same target at 11500 gets ComboMul, and the stored time is
                         // cleared so a third hit starts a new combo.
-                        if (((TreeAttribute)attacker.Attributes).GetLong(ComboTargetKey, -1L) == entity.EntityId && last > 0L && t >= last && t - last <= props.ComboSeconds * 1000f)
+                        if (attacker.Attributes.GetLong(ComboTargetKey, -1L) == entity.EntityId && last > 0L && t >= last && t - last <= props.ComboSeconds * 1000f)
                         {
                             damage *= props.ComboMul;
                             isCriticalHit = true;
-                            ((TreeAttribute)attacker.Attributes).SetLong(ComboTimeKey, 0L);
+                            attacker.Attributes.SetLong(ComboTimeKey, 0L);
                         }
                         else
                         {
-                            ((TreeAttribute)attacker.Attributes).SetLong(ComboTargetKey, entity.EntityId); // a new target starts a new combo
-                            ((TreeAttribute)attacker.Attributes).SetLong(ComboTimeKey, t);
+                            attacker.Attributes.SetLong(ComboTargetKey, entity.EntityId); // a new target starts a new combo
+                            attacker.Attributes.SetLong(ComboTimeKey, t);
                         }
                     }
                 }
@@ -537,18 +537,18 @@ public class ItemLHWeapon : Item
         // vanilla behaviour.
         if (type != EnumHandInteract.HeldItemAttack || props == null || byEntity == null) return;
         long now = api.World.ElapsedMilliseconds;
-        long start = ((TreeAttribute)byEntity.Attributes).GetLong(StartKey);
+        long start = byEntity.Attributes.GetLong(StartKey);
         // Example: a press at 10000 that started the swing makes an animation start at 10150 a
         // no-op.
         if (now - start < 300) return; // the same press that already began the swing
-        long ready = ((TreeAttribute)byEntity.Attributes).GetLong(ReadyKey);
+        long ready = byEntity.Attributes.GetLong(ReadyKey);
         // A ReadyKey 10 s or more away is ignored, so a far-future stamp cannot silence the weapon
         // for good.
         if ((props.Cooldown > 0f || props.MissCooldown > 0f) && now < ready && ready - now < 10000) return; // inside a swing's own cycle; capped the way the strike gates are, so a far-future stamp cannot mute the wielder for good
         // Only Cooldown re-arms ReadyKey here; a weapon with only MissCooldown begins the cycle
         // without a new stamp.
-        if (props.Cooldown > 0f) ((TreeAttribute)byEntity.Attributes).SetLong(ReadyKey, now + (long)((props.HitSeconds + props.Cooldown) * 1000f));
-        ((TreeAttribute)byEntity.Attributes).SetLong(StartKey, now);
+        if (props.Cooldown > 0f) byEntity.Attributes.SetLong(ReadyKey, now + (long)((props.HitSeconds + props.Cooldown) * 1000f));
+        byEntity.Attributes.SetLong(StartKey, now);
         OnSwingBegun(byEntity, now);
     }
 
@@ -567,8 +567,8 @@ public class ItemLHWeapon : Item
         // hit animation.
         if (props == null || props.Cooldown <= 0f || byEntity == null || api == null || api.Side != EnumAppSide.Client) return hit;
         long now = api.World.ElapsedMilliseconds;
-        long ready = ((TreeAttribute)byEntity.Attributes).GetLong(ReadyKey);
-        long start = ((TreeAttribute)byEntity.Attributes).GetLong(StartKey);
+        long ready = byEntity.Attributes.GetLong(ReadyKey);
+        long start = byEntity.Attributes.GetLong(StartKey);
         bool firing = ((byEntity as EntityAgent)?.AnimManager as PlayerAnimationManager)?.IsHeldHitActive() ?? false;
         // The first 200 ms after a start still return the hit animation, so a fresh swing is not
         // replaced by the cooldown pose. Example: start 10000, ready 11500 and now 10500 return

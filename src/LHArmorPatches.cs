@@ -232,12 +232,12 @@ public static class LHArmorPatches
 
     static int PierceFullTierOf(DamageSource src)
     {
-        // Arrows and any other source fall back to tier 3; only a wielder hitting directly uses
-        // its right-hand weapon's value.
-        if (src.SourceEntity is EntityLHArrow) return 3;
+        // Arrows and any other source fall back to the full tier; only a wielder hitting directly
+        // uses its right-hand weapon's value.
+        if (src.SourceEntity is EntityLHArrow) return EntityBehaviorLHWeaponFx.PierceFullTier;
         if (src.SourceEntity is EntityAgent a && src.SourceEntity == (src.GetCauseEntity() ?? src.SourceEntity))
             return EntityBehaviorLHWeaponFx.PierceFullTierOf(a.RightHandItemSlot?.Itemstack?.Collectible);
-        return 3;
+        return EntityBehaviorLHWeaponFx.PierceFullTier;
     }
 
     /// <summary>доля пробития источника урона: стрела, особый источник или оружие в правой руке</summary>
@@ -245,8 +245,7 @@ public static class LHArmorPatches
     {
         // Machine damage never pierces.
         if (src.Source == EnumDamageSource.Machine) return 0f;
-        EntityLHArrow lhArrow = src.SourceEntity as EntityLHArrow;
-        if (lhArrow != null) return lhArrow.P?.ArmorPierce ?? 0f;
+        if (src.SourceEntity is EntityLHArrow lhArrow) return lhArrow.P?.ArmorPierce ?? 0f;
         if (src is LHPierceSource ps) return ps.ArmorPierce;
         // The source only counts as the wielder when it is also the cause, so projectiles fired by
         // an agent don't use the agent's held weapon.

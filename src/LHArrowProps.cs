@@ -113,9 +113,9 @@ public class ItemLHArrow : Item
         if (p.TierBonus != 0) dsc.AppendLine(Lang.Get("lhinsignia:arrow-tier", (p.TierBonus > 0 ? "+" : "") + p.TierBonus));
         // The multiplier is shown as a percent change: 1.25 shows as +25, and 0.8 shows as -20,
         // with the minus coming from the number itself.
-        if (p.AnimalMul != 1f) dsc.AppendLine(Lang.Get("lhinsignia:arrow-animals", (p.AnimalMul > 1f ? "+" : "") + (int)Math.Round((double)((p.AnimalMul - 1f) * 100f))));
+        if (p.AnimalMul != 1f) dsc.AppendLine(Lang.Get("lhinsignia:arrow-animals", (p.AnimalMul > 1f ? "+" : "") + (int)Math.Round((p.AnimalMul - 1f) * 100f)));
         // The armour share is what armour takes off the bleed: BleedArmorMul 0.6 shows as 40.
-        if (p.BleedDamage > 0) dsc.AppendLine(Lang.Get("lhinsignia:arrow-bleed", p.BleedDamage, p.BleedSeconds, (int)Math.Round((double)((1f - p.BleedArmorMul) * 100f))));
+        if (p.BleedDamage > 0) dsc.AppendLine(Lang.Get("lhinsignia:arrow-bleed", p.BleedDamage, p.BleedSeconds, (int)Math.Round((1f - p.BleedArmorMul) * 100f)));
         if (p.PoisonDamage > 0) dsc.AppendLine(Lang.Get("lhinsignia:arrow-poison", p.PoisonDelay, p.PoisonDamage, p.PoisonSeconds));
         if (p.SpentOnHit) dsc.AppendLine(Lang.Get("lhinsignia:arrow-spent"));
         if (p.NonLethal) dsc.AppendLine(Lang.Get("lhinsignia:arrow-nonlethal"));
@@ -123,10 +123,10 @@ public class ItemLHArrow : Item
         // noise.
         if (p.Knockback > 1.01f) dsc.AppendLine(Lang.Get("lhinsignia:weapon-knockback", p.Knockback));
         // The knockout line is hidden unless knockout support is available.
-        if (p.KnockoutChance > 0f && LHWeaponKnockout.Available) dsc.AppendLine(Lang.Get("lhinsignia:weapon-knockout", (int)Math.Round((double)(p.KnockoutChance * 100f)), p.KnockoutMin, p.KnockoutMax));
+        if (p.KnockoutChance > 0f && LHWeaponKnockout.Available) dsc.AppendLine(Lang.Get("lhinsignia:weapon-knockout", (int)Math.Round(p.KnockoutChance * 100f), p.KnockoutMin, p.KnockoutMax));
         // StunWalk is negative, so -0.5 shows as a 50 percent slowdown.
-        if (p.StunSeconds > 0f) dsc.AppendLine(Lang.Get("lhinsignia:weapon-stun", p.StunSeconds, (int)Math.Round((double)(-p.StunWalk * 100f))));
-        if (p.ArmorPierce > 0f) dsc.AppendLine(Lang.Get("lhinsignia:arrow-armorpierce", (int)Math.Round((double)(p.ArmorPierce * 100f))));
+        if (p.StunSeconds > 0f) dsc.AppendLine(Lang.Get("lhinsignia:weapon-stun", p.StunSeconds, (int)Math.Round(-p.StunWalk * 100f)));
+        if (p.ArmorPierce > 0f) dsc.AppendLine(Lang.Get("lhinsignia:arrow-armorpierce", (int)Math.Round(p.ArmorPierce * 100f)));
         if (p.ArmorStopTier > 0) dsc.AppendLine(Lang.Get("lhinsignia:arrow-armorstop", p.ArmorStopTier));
     }
 }
