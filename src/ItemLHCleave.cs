@@ -81,7 +81,7 @@ namespace LHArmory
                 if (other != null && !other.Empty) { if (capi != null) capi.TriggerIngameError(this, "lhtwohanded", Lang.Get("lhinsignia:weapon-twohanded-error")); return; }
             }
             if (LHCombat.CannotStrike(byEntity)) return;
-            if (byEntity.WatchedAttributes.GetBool("lhweaponStuck", false)) return;
+            if (byEntity.WatchedAttributes.GetBool(EntityBehaviorLHWeaponFx.StuckKey, false)) return;
             if ((byEntity.AnimManager as PlayerAnimationManager)?.IsHeldHitActive(0.95f) == true) return;
             if (Sweeping(byEntity)) return;
             long now = api.World.ElapsedMilliseconds;
@@ -108,9 +108,9 @@ namespace LHArmory
             {
                 // The guard values expire at the moment the sweep lands, so they cover only the
                 // wind-up.
-                byEntity.Attributes.SetLong("lhcleaveGuardUntil", now + due);
-                byEntity.Attributes.SetFloat("lhcleaveGuardMul", cp.GuardMul);
-                byEntity.Attributes.SetBool("lhcleaveGuardKb", cp.GuardKnockback);
+                byEntity.Attributes.SetLong(LHCleave.GuardUntilKey, now + due);
+                byEntity.Attributes.SetFloat(LHCleave.GuardMulKey, cp.GuardMul);
+                byEntity.Attributes.SetBool(LHCleave.GuardKbKey, cp.GuardKnockback);
             }
             // Passes a walkspeed change of -1 for the wind-up duration.
             if (cp.LockWindup) LHCleave.TimedStat(api, byEntity, "walkspeed", "lhcleavelock", -1f, cp.Delay);

@@ -132,7 +132,7 @@ namespace LHArmory
                 return;
             }
             if (LHCombat.CannotStrike(byEntity)) return;
-            if (byEntity.WatchedAttributes.GetBool("lhweaponStuck", false)) return;
+            if (byEntity.WatchedAttributes.GetBool(EntityBehaviorLHWeaponFx.StuckKey, false)) return;
             // No sweep starts while a regular swing is still reported active by IsHeldHitActive.
             if ((byEntity.AnimManager as Vintagestory.API.Common.PlayerAnimationManager)?.IsHeldHitActive(0.95f) == true) return;
             if (Sweeping(byEntity)) return;
@@ -200,8 +200,8 @@ namespace LHArmory
                         // target. The target's angular half-width atan(radius/horiz) is then
                         // subtracted, so its edge counts. For example, 45° off with radius 0.3 at
                         // horiz 1 gives 45 − 16.7 = 28.3.
-                        double a = Math.Acos(GameMath.Clamp((dx * fx + dz * fz) / horiz, -1, 1)) * 57.2957764f;
-                        frac = Math.Max(0, a - Math.Atan2(radius, horiz) * 57.2957764f);
+                        double a = Math.Acos(GameMath.Clamp((dx * fx + dz * fz) / horiz, -1, 1)) * GameMath.RAD2DEG;
+                        frac = Math.Max(0, a - Math.Atan2(radius, horiz) * GameMath.RAD2DEG);
                     }
                     // SweepArc is the allowed deviation to either side, so 60 gives a 120° cone.
                     if (frac > hp.SweepArc) continue;

@@ -73,7 +73,7 @@ public class ItemLHWarhammer : ItemLHWeapon
             return;
         }
         if (LHCombat.CannotStrike(byEntity)) return;
-        if (byEntity.WatchedAttributes.GetBool("lhweaponStuck")) return;
+        if (byEntity.WatchedAttributes.GetBool(EntityBehaviorLHWeaponFx.StuckKey)) return;
         if ((byEntity.AnimManager as PlayerAnimationManager)?.IsHeldHitActive(0.95f) == true) return;
         long now = api.World.ElapsedMilliseconds;
         if (LHCooldown.Blocked(api, this, byEntity.Attributes.GetLong(PokeReadyKey), now)) return;

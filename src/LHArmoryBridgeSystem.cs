@@ -37,7 +37,7 @@ public class LHArmoryBridgeSystem : ModSystem
             EntityPlayer pl = capi.World?.Player?.Entity;
             // Polled every 50 ms. The effect target is 1 while the local player's lhfatigue is
             // above zero, and 0 when there is no player.
-            ScreenFx.Target[13] = pl != null && pl.WatchedAttributes.GetFloat("lhfatigue", 0f) > 0f ? 1 : 0;
+            ScreenFx.Target[13] = pl != null && pl.WatchedAttributes.GetFloat(LHWeaponFatigue.FxKey, 0f) > 0f ? 1 : 0;
         }), 50);
     }
 

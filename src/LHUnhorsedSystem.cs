@@ -153,15 +153,15 @@ public class LHUnhorsedSystem : ModSystem
         // Fatigue is set only if not already active, and the callback at Seconds × 1000 + 250 ms
         // (6250 with defaults) clears it only once the shock is over and no later fatigue deadline
         // is pending.
-        if (e.WatchedAttributes.GetFloat("lhfatigue") <= 0f)
+        if (e.WatchedAttributes.GetFloat(LHWeaponFatigue.FxKey) <= 0f)
         {
-            e.WatchedAttributes.SetFloat("lhfatigue", Seconds);
+            e.WatchedAttributes.SetFloat(LHWeaponFatigue.FxKey, Seconds);
             sapi.Event.RegisterCallback(_ =>
             {
                 if (!IsShocked(e)
-                    && e.WatchedAttributes.GetFloat("lhfatigue") > 0f
+                    && e.WatchedAttributes.GetFloat(LHWeaponFatigue.FxKey) > 0f
                     && e.Attributes.GetLong("lhfatigueUntil") <= e.World.ElapsedMilliseconds)
-                    e.WatchedAttributes.SetFloat("lhfatigue", 0f);
+                    e.WatchedAttributes.SetFloat(LHWeaponFatigue.FxKey, 0f);
             }, (int)(Seconds * 1000f) + 250);
         }
         if ((e as EntityPlayer)?.Player is IServerPlayer sp)

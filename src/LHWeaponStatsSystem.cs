@@ -52,7 +52,7 @@ public class LHWeaponStatsSystem : ModSystem
         if (e == null) return;
         foreach (string k in StaleKeys)
             if (e.Attributes.HasAttribute(k)) e.Attributes.RemoveAttribute(k);
-        if (e.WatchedAttributes.GetBool("lhweaponStuck", false)) e.WatchedAttributes.SetBool("lhweaponStuck", false);
+        if (e.WatchedAttributes.GetBool(EntityBehaviorLHWeaponFx.StuckKey, false)) e.WatchedAttributes.SetBool(EntityBehaviorLHWeaponFx.StuckKey, false);
         if (e.WatchedAttributes.HasAttribute("lhparryHit")) e.WatchedAttributes.RemoveAttribute("lhparryHit");
     }
 
