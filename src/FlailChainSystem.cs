@@ -395,10 +395,10 @@ namespace LHArmory {
         var fz = q.Z - bp.Z;
         if (fx < box.X1 || fx > box.X2 || fz < box.Z1 || fz > box.Z2 || fy < box.Y1 || fy > box.Y2) continue;
         q.Y = bp.Y + box.Y2 + 0.005;
-        var pos = c.Prev[i];
-        pos.X = q.X - (q.X - pos.X) * 0.5;
-        pos.Z = q.Z - (q.Z - pos.Z) * 0.5;
-        pos.Y = q.Y;
+        var prev = c.Prev[i];
+        prev.X = q.X - (q.X - prev.X) * 0.5;
+        prev.Z = q.Z - (q.Z - prev.Z) * 0.5;
+        prev.Y = q.Y;
         return;
       }
     }
@@ -421,10 +421,10 @@ namespace LHArmory {
         sh.ModelMatrix = SegmentMatrix(c.Pos[i], c.Pos[i + 1], cam, m.Scale, i % 2 == 1);
         r.RenderMultiTextureMesh(m.Link, "tex");
       }
-      var bp = c.Pos[n - 1];
+      var ballPos = c.Pos[n - 1];
       var sb = c.Pos[n - 2];
       // The ball mesh is oriented along the last segment and placed at its far end.
-      sh.ModelMatrix = SegmentMatrix(sb, bp, cam, m.Scale, false, true);
+      sh.ModelMatrix = SegmentMatrix(sb, ballPos, cam, m.Scale, false, true);
       r.RenderMultiTextureMesh(m.Ball, "tex");
       sh.Stop();
     }

@@ -68,10 +68,10 @@ public class ItemLHBow : ItemBow
 
         // QuickDraw counts as extra draw time, so with 0.25 a release at 0.45 s is treated as 0.70
         // s and clears 0.65.
-        float secondsUsed1 = secondsUsed + (props?.QuickDraw ?? 0);
+        float drawnSeconds = secondsUsed + (props?.QuickDraw ?? 0);
         // replicate vanilla's own preconditions for a real shot (arrow found, not cancelled)
-        bool fired = api.Side == EnumAppSide.Server && secondsUsed1 >= VanillaMinDraw && byEntity.Attributes.GetInt("aimingCancel") != 1 && GetNextArrow(byEntity) != null;
-        base.OnHeldInteractStop(secondsUsed1, slot, byEntity, blockSel, entitySel);
+        bool fired = api.Side == EnumAppSide.Server && drawnSeconds >= VanillaMinDraw && byEntity.Attributes.GetInt("aimingCancel") != 1 && GetNextArrow(byEntity) != null;
+        base.OnHeldInteractStop(drawnSeconds, slot, byEntity, blockSel, entitySel);
         // Wear applies only to shots counted as fired on the server, after the base release, and
         // RainWear is rounded to whole durability points.
         if (fired && props?.RainWear > 0 && slot.Itemstack != null && IsWet(byEntity))

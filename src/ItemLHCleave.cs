@@ -237,8 +237,7 @@ namespace LHArmory
                     // accepted the damage.
                     if (e.ReceiveDamage(src, dmg * mul * falloff))
                     {
-                        EntityAgent ea = e as EntityAgent;
-                        if (ea != null)
+                        if (e is EntityAgent ea)
                         {
                             by.DidAttack(src, ea);
                             struck++;
@@ -288,10 +287,10 @@ namespace LHArmory
         {
             // The ray aims at 60 % of the target's box height, measured from its position.
             Vec3d cPos = e.Pos.XYZ.Add(0.0, (e.SelectionBox?.Y2 ?? 1.0) * 0.6, 0.0);
-            BlockSelection blockSel = null; EntitySelection right = null;
+            BlockSelection blockSel = null; EntitySelection entitySel = null;
             // Only blocks with collision boxes stop the ray, and entities are never selected, so
             // other creatures do not shield the target.
-            api.World.RayTraceForSelection(eye, cPos, ref blockSel, ref right,
+            api.World.RayTraceForSelection(eye, cPos, ref blockSel, ref entitySel,
                 delegate(BlockPos pos, Block block) { return block?.CollisionBoxes != null && block.CollisionBoxes.Length > 0; },
                 delegate(Entity _) { return false; });
             return blockSel == null;

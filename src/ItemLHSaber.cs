@@ -134,7 +134,7 @@ namespace LHArmory
             if (LHCombat.CannotStrike(byEntity)) return;
             if (byEntity.WatchedAttributes.GetBool(EntityBehaviorLHWeaponFx.StuckKey, false)) return;
             // No sweep starts while a regular swing is still reported active by IsHeldHitActive.
-            if ((byEntity.AnimManager as Vintagestory.API.Common.PlayerAnimationManager)?.IsHeldHitActive(0.95f) == true) return;
+            if ((byEntity.AnimManager as PlayerAnimationManager)?.IsHeldHitActive(0.95f) == true) return;
             if (Sweeping(byEntity)) return;
             long now = api.World.ElapsedMilliseconds;
             // If blocked, neither stamp changes, so a refused press does not restart the cooldown.
@@ -171,8 +171,8 @@ namespace LHArmory
                 double fx = vf.X, fz = vf.Z;
                 // The facing is flattened to the horizontal plane and normalised. Looking almost
                 // straight up or down leaves nearly zero length, so no sweep happens.
-                double fm0 = Math.Sqrt(fx * fx + fz * fz); if (fm0 < 0.001) return;
-                fx /= fm0; fz /= fm0;
+                double flat = Math.Sqrt(fx * fx + fz * fz); if (flat < 0.001) return;
+                fx /= flat; fz /= flat;
                 Vec3d eye = by.Pos.XYZ.Add(0, by.LocalEyePos.Y, 0);
                 float power = GetAttackPower(slot.Itemstack) * by.Stats.GetBlended("meleeWeaponsDamage") * hp.SweepDamageMul;
                 // tuple is (entity, edge fraction 0..1, distance)
@@ -274,9 +274,9 @@ namespace LHArmory
             // For example, 2 live stacks plus 3 hits at a max of 3 gives 3 stacks, and walkspeed
             // rises by 0.04 × 3 = 0.12.
             stacks = Math.Min(hp.DanceMaxStacks, stacks + hits);
-            int ticks = (int)(hp.DanceSeconds * 1000);
+            int ms = (int)(hp.DanceSeconds * 1000);
             by.Attributes.SetInt(DanceStacksKey, stacks);
-            by.Attributes.SetLong(DanceUntilKey, now + ticks);
+            by.Attributes.SetLong(DanceUntilKey, now + ms);
             by.Stats.Set("walkspeed", DanceStat, hp.DanceSpeed * stacks, false);
             // Every call schedules its own removal. Earlier callbacks see the expiry pushed later
             // and return, so only the last one clears the stat. The extra 50 ms lets its time
@@ -286,7 +286,7 @@ namespace LHArmory
                 if (by.Attributes.GetLong(DanceUntilKey, 0) > api.World.ElapsedMilliseconds) return;
                 by.Stats?.Remove("walkspeed", DanceStat);
                 by.Attributes.SetInt(DanceStacksKey, 0);
-            }, ticks + 50);
+            }, ms + 50);
         }
 
         /// <summary>
@@ -303,10 +303,10 @@ namespace LHArmory
 
         public override WorldInteraction[] GetHeldInteractionHelp(ItemSlot inSlot)
         {
-            List<WorldInteraction> i = new List<WorldInteraction> { new WorldInteraction { ActionLangCode = "lhinsignia:heldhelp-saber-sweep", MouseButton = EnumMouseButton.Right } };
+            List<WorldInteraction> list = new List<WorldInteraction> { new WorldInteraction { ActionLangCode = "lhinsignia:heldhelp-saber-sweep", MouseButton = EnumMouseButton.Right } };
             // The saber hint is listed first; a null base result is treated as empty.
-            i.AddRange(base.GetHeldInteractionHelp(inSlot) ?? Array.Empty<WorldInteraction>());
-            return i.ToArray();
+            list.AddRange(base.GetHeldInteractionHelp(inSlot) ?? Array.Empty<WorldInteraction>());
+            return list.ToArray();
         }
     }
 }

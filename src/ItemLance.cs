@@ -31,7 +31,7 @@ namespace LHArmory
         /// Kept in WatchedAttributes so clients see it when choosing the idle animation.
         /// </summary>
         public const string CouchKey = "lhlancecouch";
-        private const string ReadyKey2 = "lhlanceReadyAt";
+        private const string ChargeReadyKey = "lhlanceReadyAt";
         /// <summary>
         /// PX, PZ and PT hold the last sampled mount position and its time, SPD the ground speed in
         /// blocks per second, and DX and DZ the unit heading; all live in the rider's plain
@@ -61,7 +61,7 @@ namespace LHArmory
         /// Null when there is no rider or the rider is not mounted.
         /// </summary>
         private static Entity MountOf(EntityAgent by) => by?.MountedOn?.Entity;
-        private static long T(Entity e, string key, long limit) => LHCooldown.Stamp(e, key, limit);
+        private static long Stamp(Entity e, string key, long limit) => LHCooldown.Stamp(e, key, limit);
 
         // Mounted, the right hand shows the couch anim while charging and the rest anim otherwise.
         public override string GetHeldTpIdleAnimation(ItemSlot activeHotbarSlot, Entity forEntity, EnumHand hand)
@@ -178,7 +178,7 @@ namespace LHArmory
         private void TrackSpeed(EntityAgent by, Entity mount, long now)
         {
             var attr = by.Attributes;
-            long stamp = T(by, PT, now);
+            long stamp = Stamp(by, PT, now);
             var p = (mount ?? by).Pos;
             double x = p.X, z = p.Z;
             // A first or stale sample only records the position and zeroes the speed, so the next
@@ -212,11 +212,11 @@ namespace LHArmory
             try
             {
                 long now = api.World.ElapsedMilliseconds;
-                long last = T(by, ChargeAtKey, now);
+                long last = Stamp(by, ChargeAtKey, now);
                 if (last > 0 && now - last < 20) return; // one pass per 20 ms
                 by.Attributes.SetLong(ChargeAtKey, now);
-                // ReadyKey2 holds the earliest time of the next strike and is written by Strike.
-                if (T(by, ReadyKey2, now + 600000) > now) return; // still on cooldown
+                // ChargeReadyKey holds the earliest time of the next strike and is written by Strike.
+                if (Stamp(by, ChargeReadyKey, now + 600000) > now) return; // still on cooldown
                 // No strike until the mount is at its top gait.
                 if (!AtTopGait(mount)) return;
                 double dx = by.Attributes.GetDouble(DX);
@@ -274,7 +274,7 @@ namespace LHArmory
         /// </summary>
         private void Strike(EntityAgent by, Entity target, ItemSlot slot, long now)
         {
-            by.Attributes.SetLong(ReadyKey2, now + (long)(lp.Cooldown * 1000));
+            by.Attributes.SetLong(ChargeReadyKey, now + (long)(lp.Cooldown * 1000));
             // Example: ChargeDamage 10 with a blended meleeWeaponsDamage of 1.2 gives 12.
             float amount = lp.ChargeDamage * by.Stats.GetBlended("meleeWeaponsDamage");
             var dmg = new LHPierceSource

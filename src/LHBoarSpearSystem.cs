@@ -189,11 +189,11 @@ namespace LHArmory
 
             foreach (Entity e in all)
             {
-                Vec3d now2 = e.ServerPos.XYZ;
+                Vec3d cur = e.ServerPos.XYZ;
                 bool had = lastPos.TryGetValue(e.EntityId, out var last);
                 // The baseline is stored before any filtering, so entities skipped this tick still
                 // get a speed on the next one; it replaces the old one after every scan of this tick.
-                nextPos[e.EntityId] = (now2.Clone(), now);
+                nextPos[e.EntityId] = (cur.Clone(), now);
                 if (!had) continue;
                 double sec = (now - last.time) / 1000.0;
                 // Gaps over half a second give no speed; the entity simply waits for the next
@@ -201,38 +201,37 @@ namespace LHArmory
                 if (sec <= 0 || sec > 0.5) continue;
 
                 EntityAgent rider = null;
-                Entity body = e;
                 // A mount goes the rider path; an agent that is itself riding is skipped, since
                 // its mount is handled instead; everything else must be a wild animal.
                 if (mounted.TryGetValue(e.EntityId, out var ag)) rider = ag;
                 else if (e is EntityAgent own && own.MountedOn?.Entity != null) continue;
                 else if (!IsWildAnimal(e)) continue;
 
-                double spx = (now2.X - last.pos.X) / sec, spz = (now2.Z - last.pos.Z) / sec;
+                double spx = (cur.X - last.pos.X) / sec, spz = (cur.Z - last.pos.Z) / sec;
                 // Closing speed is the negative projection of velocity on the brace direction,
                 // e.g. direction (0, 1) and velocity (0, -6) gives 6 blocks per second toward the
                 // player.
                 double closing = -(spx * dx + spz * dz);
                 if (closing < (rider != null ? b.RiderSpeed : b.AnimalSpeed)) continue;
 
-                double fx = now2.X - origin.X, fz = now2.Z - origin.Z;
+                double fx = cur.X - origin.X, fz = cur.Z - origin.Z;
                 // ahead is the distance along the brace direction; side is the perpendicular
                 // distance, exact because the direction has unit length. Half the selection width
                 // widens the box, e.g. Reach 3 and hw 0.4 allow ahead between 0.2 and 3.4.
                 double ahead = fx * dx + fz * dz;
                 double side = Math.Abs(fx * dz - fz * dx);
-                double hw = (rider != null ? body : e).SelectionBox?.XSize / 2.0 ?? 0.4;
-                double h = (rider != null ? body : e).SelectionBox?.Y2 ?? 1;
+                double hw = e.SelectionBox?.XSize / 2.0 ?? 0.4;
+                double h = e.SelectionBox?.Y2 ?? 1;
                 if (ahead < 0.2 || ahead > b.Reach + hw || side > b.Width + hw) continue;
                 // The entity's feet must be no more than 2 blocks above the player's feet, and its
                 // top at least 0.4 above them.
-                if (now2.Y > origin.Y + 2 || now2.Y + h < origin.Y + 0.4) continue;
-                if (!LHSight.Clear(sapi.World, origin.AddCopy(0, p.LocalEyePos.Y, 0), body)) continue;
+                if (cur.Y > origin.Y + 2 || cur.Y + h < origin.Y + 0.4) continue;
+                if (!LHSight.Clear(sapi.World, origin.AddCopy(0, p.LocalEyePos.Y, 0), e)) continue;
                 // With a rider, both rider and mount must pass the hit check.
-                if (!LHCombat.CanHit(sapi, p, rider ?? body)) continue;
-                if (rider != null && !LHCombat.CanHit(sapi, p, body)) continue;
+                if (!LHCombat.CanHit(sapi, p, rider ?? e)) continue;
+                if (rider != null && !LHCombat.CanHit(sapi, p, e)) continue;
 
-                Impact(p, slot, item, body, rider, dx, dz);
+                Impact(p, slot, item, e, rider, dx, dz);
                 // Stops the scan after one impact if the brace has ended.
                 if (b.ReleaseOnImpact || !IsBraced(p)) return;
             }

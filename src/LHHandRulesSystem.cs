@@ -117,8 +117,8 @@ namespace LHArmory
             var left = e?.LeftHandItemSlot;
             if (active == null || left == null) return;
 
-            var l = active.Itemstack?.Collectible?.Code?.ToString();
-            var r = left.Itemstack?.Collectible?.Code?.ToString();
+            var activeCode = active.Itemstack?.Collectible?.Code?.ToString();
+            var leftCode = left.Itemstack?.Collectible?.Code?.ToString();
 
             // For a player not seen before, prev is the default pair of two nulls.
             last.TryGetValue(plr.PlayerUID, out var prev);
@@ -128,19 +128,19 @@ namespace LHArmory
                 // active slot's code did not. For example, prev (A, null) and now (A, B) stashes
                 // the left-hand stack B, while prev (C, B) and now (A, B) stashes the active stack
                 // A.
-                bool fromLeft = prev.Item2 != r && prev.Item1 == l;
+                bool fromLeft = prev.Item2 != leftCode && prev.Item1 == activeCode;
                 var cause = fromLeft ? left : active;
                 Stash(plr, cause);
                 plr.SendIngameError("lhtwohanded", Lang.GetL(plr.LanguageCode,
                     fromLeft ? "lhinsignia:weapon-twohanded-left-error" : "lhinsignia:weapon-twohanded-take-error"));
                 // The codes are reread after stashing so the stored pair reflects the hands after
                 // the move.
-                l = active.Itemstack?.Collectible?.Code?.ToString();
-                r = left.Itemstack?.Collectible?.Code?.ToString();
+                activeCode = active.Itemstack?.Collectible?.Code?.ToString();
+                leftCode = left.Itemstack?.Collectible?.Code?.ToString();
             }
             // The pair is written on every tick, even when nothing was wrong, so the next tick
             // compares against the latest state.
-            last[plr.PlayerUID] = (l, r);
+            last[plr.PlayerUID] = (activeCode, leftCode);
         }
 
         // Tries to put the offending stack into an empty slot of the player's hotbar or backpack,

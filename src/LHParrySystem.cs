@@ -284,8 +284,7 @@ namespace LHArmory
         {
             if (e?.Attributes == null || sapi?.Logger == null) return;
             var slot = e.RightHandItemSlot; var st = slot?.Itemstack; var col = st?.Collectible;
-            // now here means the swing animation is active this tick, not a time.
-            bool now = false;
+            bool swinging = false;
             string tp = col?.Code?.ToString(); var am = e.AnimManager;
             // ItemLHWeapon holders are skipped, so this path never opens a window for them.
             if (col != null && col is not ItemLHWeapon && tp != null && !BadHitAnim.Contains(tp))
@@ -300,19 +299,19 @@ namespace LHArmory
                     // this warning is logged once per item.
                     BadHitAnim.Add(tp); sapi.Logger.Warning("[lhinsignia] парирование: предмет {0} ({1}) — GetAttackPower/GetHeldTpHitAnimation упал на сервере, беру heldTpHitAnimation из атрибутов. {2}", tp, col.GetType().FullName, ex.ToString());
                 }
-                now = !string.IsNullOrEmpty(an) && am != null && am.IsAnimationActive(new[] { an });
+                swinging = !string.IsNullOrEmpty(an) && am != null && am.IsAnimationActive(new[] { an });
             }
             else if (col != null && tp != null && BadHitAnim.Contains(tp))
             {
                 string an = null; try { an = col.Attributes?["heldTpHitAnimation"]?.AsString(null); } catch { }
-                now = !string.IsNullOrEmpty(an) && am != null && am.IsAnimationActive(new[] { an });
+                swinging = !string.IsNullOrEmpty(an) && am != null && am.IsAnimationActive(new[] { an });
             }
 
             bool was = e.Attributes.GetBool(SwingAnimKey);
-            if (now != was) e.Attributes.SetBool(SwingAnimKey, now);
+            if (swinging != was) e.Attributes.SetBool(SwingAnimKey, swinging);
             // Only the start of the animation opens windows, so one swing opens them once however
             // long it plays.
-            if (now && !was) OpenWindow(e);
+            if (swinging && !was) OpenWindow(e);
         }
 
         // Returns the multiplier of the incoming damage: 1 if the blow is not parried, otherwise the item's block multiplier.

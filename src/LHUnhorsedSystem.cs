@@ -31,7 +31,7 @@ public class LHUnhorsedSystem : ModSystem
     /// </summary>
     const long RecentMs = 1500;
     // всадник → (конь, когда последний раз видели в седле)
-    readonly Dictionary<long, (long Hb, long At)> rides = new();
+    readonly Dictionary<long, (long Mount, long At)> rides = new();
 
     public static float Seconds = 6f;
     /// <summary>
@@ -81,34 +81,34 @@ public class LHUnhorsedSystem : ModSystem
         // всадник, чей конь только что погиб, получает шок
         foreach (var p in sapi.World.AllOnlinePlayers)
         {
-            var hb = p?.Entity;
-            if (hb == null || !hb.Alive) continue;
+            var rider = p?.Entity;
+            if (rider == null || !rider.Alive) continue;
             try
             {
-                var mount = hb.MountedOn?.Entity;
+                var mount = rider.MountedOn?.Entity;
                 // A living mount other than the rider refreshes the record and ends the check for
                 // this player.
-                if (mount is { Alive: true } && !ReferenceEquals(mount, hb))
+                if (mount is { Alive: true } && !ReferenceEquals(mount, rider))
                 {
-                    rides[hb.EntityId] = (mount.EntityId, now);
+                    rides[rider.EntityId] = (mount.EntityId, now);
                     continue;
                 }
                 // Players never seen riding since the last reset are skipped.
-                if (!rides.TryGetValue(hb.EntityId, out var last)) continue;
+                if (!rides.TryGetValue(rider.EntityId, out var last)) continue;
                 // A mount still referenced but dead is used directly, otherwise it is looked up by
                 // id, and a null lookup counts as not alive.
-                var beast = mount ?? sapi.World.GetEntityById(last.Hb);
+                var beast = mount ?? sapi.World.GetEntityById(last.Mount);
                 if (beast is { Alive: true })
                 {
                     // The mount is alive, so this was an ordinary dismount, and the record is kept
                     // only until the window passes.
-                    if (now - last.At > RecentMs) rides.Remove(hb.EntityId);
+                    if (now - last.At > RecentMs) rides.Remove(rider.EntityId);
                     continue;
                 }
-                rides.Remove(hb.EntityId);
+                rides.Remove(rider.EntityId);
                 // Example: last seen riding at 10 000 ms and the dead mount noticed at 10 200
                 // gives a shock, but noticed at 11 600 the record is just dropped.
-                if (now - last.At <= RecentMs) Shock(hb);
+                if (now - last.At <= RecentMs) Shock(rider);
             }
             catch (Exception ex) { sapi.Logger.Warning("[lhinsignia] шок всадника: {0}", ex.Message); }
         }
