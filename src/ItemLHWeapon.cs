@@ -247,7 +247,7 @@ public class ItemLHWeapon : Item
         // The id is declared before registration so the listener can unregister itself from inside
         // its own body.
         long id = 0;
-        id = capi.Event.RegisterGameTickListener(LHCore.LHTicks.W("LHWeapon:579 GetLong", dt =>
+        id = capi.Event.RegisterGameTickListener(LHCore.LHTicks.W("LHWeapon HitWindow", dt =>
         {
             long now = capi.World.ElapsedMilliseconds;
             // A changed StartKey means a newer swing has begun, and that swing runs its own

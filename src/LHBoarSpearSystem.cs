@@ -113,7 +113,7 @@ namespace LHArmory
             // Clears any brace left on the player entity when they join or die.
             api.Event.PlayerNowPlaying += plr => Release(plr.Entity);
             api.Event.PlayerDeath += (plr, src) => Release(plr.Entity);
-            api.Event.RegisterGameTickListener(LHTicks.W("BoarSpear:180 ServerTick", ServerTick), 50);
+            api.Event.RegisterGameTickListener(LHTicks.W("BoarSpear ServerTick", ServerTick), 50);
         }
 
         void ServerTick(float dt)

@@ -97,7 +97,7 @@ namespace LHArmory
             // Dropping the entry on disconnect keeps a rejoining player from being compared with
             // old codes.
             api.Event.PlayerDisconnect += plr => last.Remove(plr.PlayerUID);
-            api.Event.RegisterGameTickListener(LHTicks.W("HandRules:48 EnforceAll", _ => EnforceAll()), 250);
+            api.Event.RegisterGameTickListener(LHTicks.W("HandRules EnforceAll", _ => EnforceAll()), 250);
         }
 
         private void EnforceAll()

@@ -158,7 +158,7 @@ namespace LHArmory
         public override void StartServerSide(ICoreServerAPI api)
         {
             sapi = api;
-            api.Event.RegisterGameTickListener(LHTicks.W("Parry:164 ServerTick", _ => ServerTick()), 50);
+            api.Event.RegisterGameTickListener(LHTicks.W("Parry ServerTick", _ => ServerTick()), 50);
         }
 
         /// <summary>
@@ -391,7 +391,7 @@ namespace LHArmory
         public override void StartClientSide(ICoreClientAPI api)
         {
             capi = api;
-            api.Event.RegisterGameTickListener(LHTicks.W("Parry:360 ClientTick", _ => ClientTick()), 50);
+            api.Event.RegisterGameTickListener(LHTicks.W("Parry ClientTick", _ => ClientTick()), 50);
         }
 
         long lastHit;

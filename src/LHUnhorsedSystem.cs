@@ -56,7 +56,7 @@ public class LHUnhorsedSystem : ModSystem
     public override void StartServerSide(ICoreServerAPI api)
     {
         sapi = api;
-        api.Event.RegisterGameTickListener(LHTicks.W("Unhorsed:35 Tick", Tick), 200);
+        api.Event.RegisterGameTickListener(LHTicks.W("Unhorsed Tick", Tick), 200);
         // Tick only counts down entities held in shocked, so a leftover positive counter on a
         // joining or dying player would otherwise never expire.
         api.Event.PlayerNowPlaying += (plr) => Clear(plr?.Entity);

@@ -58,7 +58,7 @@ public class LHWeaponFatigue : ModSystem
  readonly Random rnd = new();
  public override void StartClientSide(ICoreClientAPI api) {
   capi = api;
-  api.Event.RegisterGameTickListener(LHCore.LHTicks.W("WeaponFatigue:94 Tick", Tick), 100);
+  api.Event.RegisterGameTickListener(LHCore.LHTicks.W("WeaponFatigue Tick", Tick), 100);
  }
  static float Breath(double t) { return (float)(0.5 - 0.5 * Math.Cos(t / BreathPeriod * Math.PI * 2)); }
  void Tick(float dt) {

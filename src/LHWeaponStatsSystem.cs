@@ -68,7 +68,7 @@ public class LHWeaponStatsSystem : ModSystem
         {
             try { ClearStale(plr?.Entity); } catch (Exception e) { api.Logger.Warning("[lhinsignia] clear stale timers: {0}", e.Message); }
         };
-        api.Event.RegisterGameTickListener(LHTicks.W("LHWeapon:1422 foreach", _ =>
+        api.Event.RegisterGameTickListener(LHTicks.W("WeaponStats Tick", _ =>
         {
             foreach (IServerPlayer player in api.World.AllOnlinePlayers)
             {

@@ -37,7 +37,7 @@ namespace LHArmory
 
         public override void StartClientSide(ICoreClientAPI api)
         {
-            api.Event.RegisterGameTickListener(LHTicks.W("HandRules:221 foreach", _ =>
+            api.Event.RegisterGameTickListener(LHTicks.W("ShieldAnimGuard Tick", _ =>
             {
                 // Errors in a tick are swallowed so the next tick still runs.
                 try
