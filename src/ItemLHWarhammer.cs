@@ -20,7 +20,7 @@ namespace LHArmory;
 
 public class ItemLHWarhammer : ItemLHWeapon
 {
-    # region //  pose
+    #region pose
     private const string PokeReadyKey = "lhpokeReadyAt", PokeStartKey = "lhpokeStartAt";
     private const long PokeMs = 860;
     static readonly string[] HoldPoses = { "lhwarhammer-idle", "lhwarhammer-walk", "lhwarhammer-run" };
@@ -43,7 +43,7 @@ public class ItemLHWarhammer : ItemLHWeapon
         if (idle == null || Array.IndexOf(HoldPoses, idle) < 0) return null;
         return idle + "-hold";
     }
-    # endregion //  pose
+    #endregion pose
 
     LHWarhammerProps hp;
 
