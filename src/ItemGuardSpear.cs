@@ -284,7 +284,7 @@ public class ItemLHHalberd : ItemLHWeapon
         {
             // Returns early if the holder has died, or no longer holds this slot or this item in
             // it, when the delayed call fires.
-            if (by == null || !by.Alive || by.RightHandItemSlot != slot || slot?.Itemstack?.Collectible != this) return;
+            if (!this.Wields(by, slot)) return;
             Vec3d eye = by.Pos.XYZ.Add(0, by.LocalEyePos.Y, 0);
             Vec3f view = by.Pos.GetViewVector();
             Vec3d dir = new Vec3d(view.X, view.Y, view.Z).Normalize();

@@ -140,7 +140,7 @@ namespace LHArmory
             {
                 // The strike is dropped if the attacker died or switched away from this item
                 // during the wind-up.
-                if (by == null || !by.Alive || by.RightHandItemSlot != slot || slot?.Itemstack?.Collectible != this) return;
+                if (!Wields(by, slot)) return;
                 Vec3f fv = by.Pos.GetViewVector();
                 double vx = fv.X, vz = fv.Z;
                 double vh = Math.Sqrt(vx * vx + vz * vz);

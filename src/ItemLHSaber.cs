@@ -166,7 +166,7 @@ namespace LHArmory
             {
                 // Rechecked after the delay because the attacker may have died or switched items
                 // in the meantime.
-                if (by == null || !by.Alive || by.RightHandItemSlot != slot || slot?.Itemstack?.Collectible != this) return;
+                if (!Wields(by, slot)) return;
                 Vec3f vf = by.Pos.GetViewVector();
                 double fx = vf.X, fz = vf.Z;
                 // The facing is flattened to the horizontal plane and normalised. Looking almost

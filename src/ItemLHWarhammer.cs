@@ -99,7 +99,7 @@ public class ItemLHWarhammer : ItemLHWeapon
         try
         {
             // Rechecked at callback time, so a dead attacker or a swapped item cancels the poke.
-            if (by is not { Alive: true } || by.RightHandItemSlot != slot || slot?.Itemstack?.Collectible != this) return;
+            if (!Wields(by, slot)) return;
             var eye = by.Pos.XYZ.Add(0, by.LocalEyePos.Y, 0);
             var look = by.Pos.GetViewVector();
             var dir = new Vec3d(look.X, look.Y, look.Z).Normalize();

@@ -494,6 +494,12 @@ public class ItemLHWeapon : Item
     }
 
     /// <summary>
+    /// Whether a delayed strike may still land: the wielder is alive and still holds this item in
+    /// the same right-hand slot it was started from.
+    /// </summary>
+    protected bool Wields(EntityAgent by, ItemSlot slot) => by is { Alive: true } && by.RightHandItemSlot == slot && slot?.Itemstack?.Collectible == this;
+
+    /// <summary>
     /// The wielder is found by reference equality between each nearby online player's active hotbar
     /// stack and the stack being scored; the first match wins, and a non-player wielder gives null.
     /// </summary>
